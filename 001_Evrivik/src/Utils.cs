@@ -1788,7 +1788,7 @@ namespace Evrivik
 
             try
             {
-                using (ZipFile z = ZipFile.Read(data))
+                using (ZipFile z = ZipFile.Read(new MemoryStream(data)))
                 {
                     using (MemoryStream output = new MemoryStream())
                     {

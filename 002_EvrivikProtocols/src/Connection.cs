@@ -573,7 +573,7 @@ namespace Evrivik.Protocols
                         action.ErrorCode = 4;
                         action.ErrorMessage = Strings.ErrorUnknown;
                     }
-                    else if (action.State != ActionState.CompletedError)
+                    else if (action.State != ActionState.CompletedError && action.State != ActionState.CompletedOK)
                     {
                         action.ErrorCode = 5;
                         action.ErrorMessage = string.Format(Strings.ErrorUnknownActionState, action.State);
@@ -1026,7 +1026,7 @@ namespace Evrivik.Protocols
                 {
                     // Every remaining settings type is treated as serial here. The cast throws for
                     // any other type.
-                    type = (layer2.RFiType == Layer2RFiType.None) ? ((((SerialCommSettings)settings).UseAsTerminal) ? ConnectionType.Serial : ConnectionType.Terminal) : ConnectionType.RFi;
+                    type = (layer2.RFiType == Layer2RFiType.None) ? ((((SerialCommSettings)settings).UseAsTerminal) ? ConnectionType.Terminal : ConnectionType.RS232) : ConnectionType.RFi;
                 }
                 // stopThread is reset before the new thread starts. Without this, the loop would
                 // exit at once on the signal left by the last disconnect.
@@ -1778,7 +1778,7 @@ namespace Evrivik.Protocols
         /// </summary>
         /// <param name="data">Data that contains raw data to append.</param>
         /// <param name="settings">Optional packet settings.</param>
-        public void AppendBytes(byte[] data, Classes.PacketSettings settings)
+        public void AppendBytes(byte[] data, PacketSettings settings)
         {
             if (data != null)
             {
@@ -1793,7 +1793,7 @@ namespace Evrivik.Protocols
         /// <param name="settings">Optional packet settings.</param>
         /// <param name="offset">The zero-based byte offset</param>
         /// <param name="count">The number of bytes to write</param>
-        public void AppendBytes(byte[] data, int offset, int count, Classes.PacketSettings settings)
+        public void AppendBytes(byte[] data, int offset, int count, PacketSettings settings)
         {
             if (data == null)
             {
@@ -1884,7 +1884,7 @@ namespace Evrivik.Protocols
         /// <param name="settings">Optional packet settings.</param>
         /// <remarks>This is the first layer and can not send packets. It throws <see cref="NotSupportedException"/>.</remarks>
         /// <exception cref="NotSupportedException">Always thrown.</exception>
-        public void SendPacket(Classes.IPacket packet, PacketSettings settings)
+        public void SendPacket(IPacket packet, PacketSettings settings)
         {
             // This layer only queues raw bytes through SendBytes. Packets must go to a higher
             // layer.

@@ -383,7 +383,7 @@ namespace Evrivik.Protocols
         {
           switch (RFiType)
           {
-            case Layer2RFiType.Undefined:
+            case Layer2RFiType.None:
               break;
             case Layer2RFiType.Evrivik:
               Channel = rfiSettings.Channel;
@@ -391,7 +391,7 @@ namespace Evrivik.Protocols
               DoRFiSettings();
               break;
             default:
-              // Telit and every other type besides Undefined and Evrivik throw.
+              // Telit and every other type besides None and Evrivik throw.
               throw new NotImplementedException("Telit DoRFiSettings not implemented");
           }
         }
@@ -404,7 +404,7 @@ namespace Evrivik.Protocols
         {
             switch (this.RFiType)
             {
-                case Layer2RFiType.Undefined:
+                case Layer2RFiType.None:
                     break;
                 case Layer2RFiType.Evrivik:
                     {
@@ -436,7 +436,7 @@ namespace Evrivik.Protocols
         {
             switch (this.RFiType)
             {
-                case Layer2RFiType.Undefined:
+                case Layer2RFiType.None:
                     break;
                 case Layer2RFiType.Evrivik:
                     {
@@ -473,7 +473,7 @@ namespace Evrivik.Protocols
         }
         /// <summary>
         /// Largest payload per frame. For length size 1 with a known radio type: 252 - 5 - 4 - 2 =
-        /// 241. With Undefined: 250. For length size 2: 65520 or 65529.
+        /// 241. With None: 250. For length size 2: 65520 or 65529.
         /// </summary>
         public int MaxDataSegmentLength
         {
@@ -483,13 +483,13 @@ namespace Evrivik.Protocols
                 {
                 case 1:
                     return 252 // Maximum Length
-                        - (RFiType != Layer2RFiType.Undefined ? 5 : 0) // + Layer2Address
-                        - (RFiType != Layer2RFiType.Undefined ? 4 : 0) // + Layer2Header
+                        - (RFiType != Layer2RFiType.None ? 5 : 0) // + Layer2Address
+                        - (RFiType != Layer2RFiType.None ? 4 : 0) // + Layer2Header
                         - 2; // Debug2
                 case 2:
                     return 65531 // Maximum Length
-                        - (RFiType != Layer2RFiType.Undefined ? 5 : 0) // + Layer2Address
-                        - (RFiType != Layer2RFiType.Undefined ? 4 : 0) // + Layer2Header
+                        - (RFiType != Layer2RFiType.None ? 5 : 0) // + Layer2Address
+                        - (RFiType != Layer2RFiType.None ? 4 : 0) // + Layer2Header
                         - 2; // Debug2
                 default:
                     throw new ConnectionException("Invalid Layer2.MaxLengthSize");
@@ -656,15 +656,15 @@ namespace Evrivik.Protocols
                                             es.Layer2Protocol = packet.Layer2Protocol;
                                             // A packet is intercepted when it is not addressed to
                                             // this node's physical or logical address, and always
-                                            // when the radio type is Undefined.
-                                            intercepted |= RFiType == Layer2RFiType.Undefined || es.DestinationPhysicalAddress != this.SourcePhysicalAddress;
+                                            // when the radio type is None.
+                                            intercepted |= RFiType == Layer2RFiType.None || es.DestinationPhysicalAddress != this.SourcePhysicalAddress;
                                         }
                                         if (packet.IsLayer3Header)
                                         {
                                             es.DestinationLogicalAddress = packet.DestinationLogicalAddress;
                                             es.SourceLogicalAddress = packet.SourceLogicalAddress;
                                             es.Layer3Protocol = packet.Layer3Protocol;
-                                            intercepted |= RFiType == Layer2RFiType.Undefined || es.DestinationLogicalAddress != this.SourceLogicalAddress;
+                                            intercepted |= RFiType == Layer2RFiType.None || es.DestinationLogicalAddress != this.SourceLogicalAddress;
                                         }
                                     }
                                     else
@@ -813,7 +813,7 @@ namespace Evrivik.Protocols
             else
             { // Neodosielame tie iste flagy ako mame aktualne nastavene, pretoze sme
                 // mohli prijat packet s flagmi ine ako ktore sme nastavili.
-                if (this.RFiType != Layer2RFiType.Undefined)
+                if (this.RFiType != Layer2RFiType.None)
                 {
                     packet.Layer2HeaderType = 0x30;
                     packet.DestinationPhysicalAddress = this.DestinationPhysicalAddress;

@@ -305,17 +305,17 @@ namespace Evrivik.Protocols
 
 					switch (p.Control)
 					{
-						case PacketL4.Connect_NoAuthentication:
+						case PacketL4.CTR_Reinit:
 							Reinitialize(false, pair.Second);
 							break;
 
-						case PacketL4.ACK:
-							if (p.Type == PacketL4.ACKType_Data)
+						case PacketL4.CTR_Ack:
+							if (p.Type == PacketL4.ACK_Ok)
 							{
 								if (!RemoveSentPacketsOnACK(p.Id))
 									Reinitialize(true, pair.Second);
 							}
-							else if (p.Type == PacketL4.ACKType_Init)
+							else if (p.Type == PacketL4.ACK_Error)
 							{
 								// On a NACK the packets still unacknowledged go back ahead of the
 								// packets not yet sent, so they are sent again in id order; the
@@ -346,8 +346,8 @@ namespace Evrivik.Protocols
 							}
 							break;
 
-						case PacketL4.Data:
-						case PacketL4.Reinitialize:
+						case PacketL4.CTR_Data:
+						case PacketL4.CTR_Setup:
 							// Any id other than last received plus one is a sequence error. While
 							// the peer is still initialising, or once errors reach the limit, the
 							// link is reinitialised; otherwise a NACK naming the last good id asks
@@ -359,9 +359,9 @@ namespace Evrivik.Protocols
 								{
 									// Send the NACK packet.
 									p = new PacketL4();
-									p.Control = PacketL4.ACK;
+									p.Control = PacketL4.CTR_Ack;
 									p.Id = lastReceivedId;
-									p.Type = PacketL4.ACKType_Init;
+									p.Type = PacketL4.ACK_Error;
 									this.AckPackets.Enqueue(new PacketL4Pair(p, pair.Second));
 								}
 								else
@@ -370,7 +370,7 @@ namespace Evrivik.Protocols
 							else
 							{
 								// Reinitialization
-								if (p.Control == PacketL4.Reinitialize)
+								if (p.Control == PacketL4.CTR_Setup)
 								{
 									// The settings packet must be exactly one byte of the peer's
 									// receive window followed by a four-byte timeout; any other
@@ -398,9 +398,9 @@ namespace Evrivik.Protocols
 								if (receivedCount >= CurrentMaxReceivedPacketsCount)
 								{
 									p = new PacketL4();
-									p.Control = PacketL4.ACK;
+									p.Control = PacketL4.CTR_Ack;
 									p.Id = lastReceivedId;
-									p.Type = PacketL4.ACKType_Data;
+									p.Type = PacketL4.ACK_Ok;
 									this.AckPackets.Enqueue(new PacketL4Pair(p, pair.Second));
 									receivedCount = 0;
 								}
@@ -437,7 +437,7 @@ namespace Evrivik.Protocols
 							}
 							break;
 
-						case PacketL4.AuthenticationError:
+						case PacketL4.CTR_AuthorizationError:
 							lock (this.AuthPacketLock)
 								AuthPacket = null;
 
@@ -512,9 +512,9 @@ namespace Evrivik.Protocols
 						(ChildLayer != null))
 					{
 						p = new PacketL4();
-						p.Control = PacketL4.ACK;
+						p.Control = PacketL4.CTR_Ack;
 						p.Id = lastReceivedId;
-						p.Type = PacketL4.ACKType_Data;
+						p.Type = PacketL4.ACK_Ok;
 
 						lastAckId = p.Id;
 						ChildLayer.SendBytes(p.ToBytes(), null);
@@ -649,7 +649,7 @@ namespace Evrivik.Protocols
 				// Remove all sent packets (including given by last sent id). The packets are 
 				// removed in queue. Then they are from the lowest sent id to the upper sent id.
 				PacketL4 SentP = (SentPackets.Dequeue() as PacketL4Pair).First;
-				if (SentP.Control == PacketL4.Data)
+				if (SentP.Control == PacketL4.CTR_Data)
 					OnIdAck(SentP.Id);
 				sentCount--;
 
@@ -697,7 +697,7 @@ namespace Evrivik.Protocols
 					break;
 
 				SentPackets.Dequeue();
-				if (SentP.Control == PacketL4.Data)
+				if (SentP.Control == PacketL4.CTR_Data)
 					OnIdAck(SentP.Id);
 				sentCount--;
 			}
@@ -772,7 +772,7 @@ namespace Evrivik.Protocols
 				PacketL4 p = new PacketL4();
 				byte[] currentdata = new byte[portionsize];
 				Array.Copy(data, sentCount, currentdata, 0, portionsize);
-				p.Control = PacketL4.Data;
+				p.Control = PacketL4.CTR_Data;
 				// Ids are taken under _syncId, so packets split from one call keep consecutive ids
 				// even when other threads send at the same time.
 				p.Id = IncCurrentId();
@@ -818,7 +818,7 @@ namespace Evrivik.Protocols
 						{
 							// Create the init packet
 							PacketL4 p = new PacketL4();
-							p.Control = PacketL4.Connect_NoAuthentication;
+							p.Control = PacketL4.CTR_Reinit;
 							// With WaitInitACK the init packet gets an id and goes through the
 							// data window, so it is acknowledged and retried; otherwise it is sent
 							// once through the ACK queue with no id.
@@ -834,7 +834,7 @@ namespace Evrivik.Protocols
 							if (CurrentMaxSentPacketsCount > 1 || CurrentMaxReceivedPacketsCount > 1)
 							{
 								p = new PacketL4();
-								p.Control = PacketL4.Reinitialize;
+								p.Control = PacketL4.CTR_Setup;
 								p.Id = IncCurrentId();
 								BinaryBuffer buffer = new BinaryBuffer();
 								// Layout matches what the receiving side parses: one byte of
@@ -891,7 +891,7 @@ namespace Evrivik.Protocols
 			lock (AuthPacketLock)
 			{
 				AuthPacket = new PacketL4Pair(new PacketL4(), settings);
-				AuthPacket.First.Control = PacketL4.Authentication;
+				AuthPacket.First.Control = PacketL4.CTR_Authorization;
 				AuthPacket.First.UserName = username;
 				AuthPacket.First.Password = password;
 				AuthPacketSent = false;

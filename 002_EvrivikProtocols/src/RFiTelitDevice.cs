@@ -651,7 +651,7 @@ namespace Evrivik.Protocols
 		/// </summary>
 		string SendATRequest(string atcommand, int awaitedCRcount, int timeout = 100)
 		{
-			byte[] atbytes = Encoding.Default.GetBytes(atcommand);
+			byte[] atbytes = System.Text.Encoding.Default.GetBytes(atcommand);
 			// Drops leftovers from an earlier reply so their CRs are not counted toward this
 			// request.
 			serialPort.DiscardInBuffer();
@@ -675,7 +675,7 @@ namespace Evrivik.Protocols
 					byte[] response = ATResponseData.ToArray();
 					string strResponse = null;
 					if (response != null)
-						strResponse = Encoding.Default.GetString(response);
+						strResponse = System.Text.Encoding.Default.GetString(response);
 
 					if (strResponse != null)
 					{
@@ -697,7 +697,7 @@ namespace Evrivik.Protocols
 		/// </summary>
 		string SendATRequest(string atcommand, string awaitedResponse = null, int timeout = 100)
 		{
-			byte[] atbytes = Encoding.Default.GetBytes(atcommand);
+			byte[] atbytes = System.Text.Encoding.Default.GetBytes(atcommand);
 			serialPort.DiscardInBuffer();
 
 			using (ManualResetEvent wait = ATRequestWait = new ManualResetEvent(false))
@@ -715,7 +715,7 @@ namespace Evrivik.Protocols
 					byte[] response = ATResponseData.ToArray();
 					string strResponse = null;
 					if (response != null)
-						strResponse = Encoding.Default.GetString(response);
+						strResponse = System.Text.Encoding.Default.GetString(response);
 
 					if (strResponse != null)
 					{

@@ -334,6 +334,7 @@ namespace SensorConfig
             // 
             resources.ApplyResources(this.BurstCharakter_textBox, "BurstCharakter_textBox");
             this.BurstCharakter_textBox.Name = "BurstCharakter_textBox";
+            this.BurstCharakter_textBox.TextChanged += new System.EventHandler(this.BurstCharakter_textBox_TextChanged);
             // 
             // BurstDelay_comboBox
             // 
@@ -969,6 +970,7 @@ namespace SensorConfig
             // 
             resources.ApplyResources(this.PressTimeToRead_textBox, "PressTimeToRead_textBox");
             this.PressTimeToRead_textBox.Name = "PressTimeToRead_textBox";
+            this.PressTimeToRead_textBox.Validating += new System.ComponentModel.CancelEventHandler(this.PressTmeToRead_textBox_Validating);
             // 
             // label35
             // 
@@ -1007,6 +1009,7 @@ namespace SensorConfig
             // 
             resources.ApplyResources(this.RHTimeToRead_textBox, "RHTimeToRead_textBox");
             this.RHTimeToRead_textBox.Name = "RHTimeToRead_textBox";
+            this.RHTimeToRead_textBox.Validating += new System.ComponentModel.CancelEventHandler(this.RHTimeToRead_textBox_Validating);
             // 
             // RHSensorTimeStep_label
             // 
@@ -1061,6 +1064,7 @@ namespace SensorConfig
             // 
             resources.ApplyResources(this.TempTimeToRead_textBox, "TempTimeToRead_textBox");
             this.TempTimeToRead_textBox.Name = "TempTimeToRead_textBox";
+            this.TempTimeToRead_textBox.Validating += new System.ComponentModel.CancelEventHandler(this.TempTimeToRead_textBox_Validating);
             // 
             // TempSensorTimeStep_label
             // 

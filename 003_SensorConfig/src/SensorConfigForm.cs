@@ -330,10 +330,6 @@ namespace SensorConfig
 
 
 
-            this.Height = AppParameters.WindowHeight;
-            this.Width = AppParameters.WindowWidth;
-            this.Location = new Point(AppParameters.PositionX, AppParameters.PositionY);
-
             this.BurstCharakter_textBox.Text=AppParameters.BurstCharakter;
             this.BurstCharRepeat_comboBox.SelectedIndex = AppParameters.BurstCharRepeat;
             for (int i = 0; i < this.BurstDelay_comboBox.Items.Count; i++)
@@ -348,6 +344,10 @@ namespace SensorConfig
             this.SimpleRepeat_comboBox.SelectedIndex = AppParameters.SimpleRepeat - 1;
             this.BurstRepeat_comboBox.SelectedIndex = AppParameters.BurstRepeat - 1;
             this.AdresaZariadenia_ComboBox.SelectedIndex = AppParameters.AdresaZariadenia;
+
+            this.Height = AppParameters.WindowHeight;
+            this.Width = AppParameters.WindowWidth;
+            this.Location = new Point(AppParameters.PositionX, AppParameters.PositionY);
 
             #endregion
 

@@ -119,7 +119,7 @@ namespace Evrivik.Controls
 
         private void InitializeComponent()
         {
-            this.listview = new System.Windows.Forms.ListView();
+            this.listview = new ListView();
             this.ColumnCaption = new System.Windows.Forms.ColumnHeader();
             this.SuspendLayout();
             // 

@@ -16,15 +16,22 @@ namespace Evrivik.Controls
 
         public override object Clone()
         {
-            return base.Clone();
+            BitEditorCell cell = (BitEditorCell)base.Clone();
+            cell.Enum = evrivikEnum;
+            cell.ImageList = imageList;
+            return cell;
         }
 
         public override void InitializeEditingControl(int rowIndex, object
             initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
-            base.InitializeEditingControl(rowIndex, initialFormattedValue,
-                dataGridViewCellStyle);
+            // Mono's DataGridViewTextBoxCell puts its own text box in place of EditType's control
+            // and hands the grid to the control only after this method.
+            if (Type.GetType("Mono.Runtime") == null)
+                base.InitializeEditingControl(rowIndex, initialFormattedValue,
+                    dataGridViewCellStyle);
             BitEditorCellControl ctl = this.DataGridView.EditingControl as BitEditorCellControl;
+            ctl.EditingControlDataGridView = this.DataGridView;
             ctl.BitEditor.ItemsListView.SmallImageList = ImageList;
             ctl.Enum = evrivikEnum;
             ctl.Value = Utils.StringToBits(evrivikEnum, this.Value as string);

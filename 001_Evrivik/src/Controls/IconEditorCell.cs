@@ -20,9 +20,13 @@ namespace Evrivik.Controls
 
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
-            base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            // Mono's DataGridViewTextBoxCell puts its own text box in place of EditType's control
+            // and hands the grid to the control only after this method.
+            if (Type.GetType("Mono.Runtime") == null)
+                base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
 
             IconEditorCellControl control = DataGridView.EditingControl as IconEditorCellControl;
+            control.EditingControlDataGridView = DataGridView;
             // The ImageList must reach the popup before the value does, because its setter sizes
             // the icon grid that Value uses to select a cell. The owning column must be an
             // IconEditorColumn.

@@ -121,7 +121,7 @@ namespace SensorConfig.Source.Base
 				0x00000, 0x0CC01, 0x0D801, 0x01400, 0x0F001,
 				0x03C00, 0x02800, 0x0E401, 0x0A001, 0x06C00,
 				0x07800, 0x0B401, 0x05000, 0x09C01, 0x08801,
-				0x04000
+				0x04400
 			};
 
 		/// <summary>
@@ -1862,7 +1862,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(5, Data[3]);
+									this.ConfigReadForm_InvokeTest.Invoke(5, Data[4]);
 
 									this.AddTextF.Invoke("I: " + "RH Sensor Read OK...");
 								}

@@ -1,0 +1,18 @@
+namespace Evrivik.Classes
+{
+    /// <summary>
+    /// Two values kept together, e.g. a packet and the settings it travels with.
+    /// </summary>
+    public class Pair<T1, T2>
+    {
+        public Pair(T1 first, T2 second)
+        {
+            First = first;
+            Second = second;
+        }
+
+        public T1 First { get; set; }
+
+        public T2 Second { get; set; }
+    }
+}
