@@ -24,7 +24,7 @@ namespace DeviceStub
 		public Point(PacketL7ValueType type, object value) { Type = type; Value = value; }
 	}
 
-	public class Device
+	public partial class Device
 	{
 		public const uint ModemOnValue = 0xFFFFFFFF;
 		public const uint ModemOffValue = 0xAA55AA55;
@@ -192,6 +192,8 @@ namespace DeviceStub
 
 		internal void Handle(Session session, PacketL7 request)
 		{
+			if (HandleFile(session, request))
+				return;
 			switch (request.COT)
 			{
 				case 6:

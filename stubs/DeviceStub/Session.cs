@@ -218,11 +218,16 @@ namespace DeviceStub
 					}
 					break;
 				case PacketL4.CTR_Data:
-					bool repeated = receivedAny && packet.Id == lastReceivedId;
+					if (receivedAny && packet.Id != (lastReceivedId + 1) % 256)
+					{
+						// out of sequence: name the last id taken in order, as the master's layer 4 does
+						Transmit(new PacketL4 { Control = PacketL4.CTR_Ack, Id = lastReceivedId, Type = PacketL4.ACK_Error });
+						break;
+					}
 					lastReceivedId = packet.Id;
 					receivedAny = true;
 					Transmit(new PacketL4 { Control = PacketL4.CTR_Ack, Id = packet.Id, Type = PacketL4.ACK_Ok });
-					if (!repeated && packet.DataLength > 0)
+					if (packet.DataLength > 0)
 						ReceiveLayer7(packet.Data);
 					break;
 			}

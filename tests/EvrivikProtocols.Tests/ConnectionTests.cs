@@ -28,10 +28,25 @@ namespace EvrivikProtocols.Tests
 				Assert.Equal(new[] { ConnectionState.Disconnecting, ConnectionState.Disconnected }, link.States.Skip(2).ToArray());
 				Assert.True(Link.WaitFor(() => !link.Device.Sessions[0].IsOpen), "the device still holds the link");
 
-				Assert.True(link.Connect());
+				// the layer stays logged in over the reconnect, so no new login is awaited
+				link.Connect(0);
+				Assert.True(link.Connected.WaitOne(5000));
 				Assert.Equal(2, link.Device.Sessions.Count);
 				Assert.Equal(1000u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
 				Assert.Empty(link.Errors);
+			}
+		}
+
+		[Fact]
+		public void AfterReinitializeTheLinkServesOn()
+		{
+			using (Link link = new Link())
+			{
+				Assert.True(link.Connect());
+				link.Ok(link.Connection.SetCounterData(false, 103, 5));
+				link.Connection.Reinitialize();
+				Assert.Equal(5u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
+				Assert.Equal(ConnectionState.Connected, link.Connection.State);
 			}
 		}
 

@@ -23,6 +23,7 @@ namespace EvrivikProtocols.Tests
 		public readonly List<ConnectionState> States = new List<ConnectionState>();
 		public readonly List<ConnectionErrorEventArgs> Errors = new List<ConnectionErrorEventArgs>();
 		public readonly ManualResetEvent Ready = new ManualResetEvent(false);
+		public readonly ManualResetEvent Connected = new ManualResetEvent(false);
 
 		public Link(string user = "1", string password = "1234")
 		{
@@ -34,6 +35,8 @@ namespace EvrivikProtocols.Tests
 			{
 				lock (States)
 					States.Add(e.Connection.State);
+				if (e.Connection.State == ConnectionState.Connected)
+					Connected.Set();
 				if (e.Connection.State == ConnectionState.Connected && Connection.SkipAuthentication)
 					Ready.Set();
 			};
@@ -45,6 +48,7 @@ namespace EvrivikProtocols.Tests
 		public bool Connect(int timeout = 5000)
 		{
 			Ready.Reset();
+			Connected.Reset();
 			Connection.Connect(Settings);
 			return Ready.WaitOne(timeout);
 		}

@@ -116,7 +116,7 @@ namespace SensorConfig.Tests
         public FormDriver(bool keepSettings = false)
         {
             if (!keepSettings)
-                File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SensorConfig.cfg"));
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + "SensorConfig.cfg");
             Form = new SensorConfigForm();
             Form.Show();
             dialogTimer.Tick += AnswerDialogs;

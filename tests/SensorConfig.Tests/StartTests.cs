@@ -9,8 +9,14 @@ using Xunit;
 
 namespace SensorConfig.Tests
 {
-    public class StartTests
+    public class StartTests : IDisposable
     {
+        // The program keeps SensorConfig.cfg beside itself; none is left for the next test.
+        public void Dispose()
+        {
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "SensorConfig.cfg");
+        }
+
         [Fact]
         public void StartFillsTheCombosAndAppliesSensorConfigCfg()
         {
@@ -38,6 +44,7 @@ namespace SensorConfig.Tests
         [Fact]
         public void ASettingChangedInTheFormIsSavedWhenItMovesAndReadBackAtTheNextStart()
         {
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "SensorConfig.cfg");
             using (FormDriver ui = new FormDriver())
             {
                 ui.Combo("Parity_combo").SelectedIndex = 2;
