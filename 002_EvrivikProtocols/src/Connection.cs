@@ -1424,10 +1424,11 @@ namespace Evrivik.Protocols
                             OnIncomingConnection(incoming);
 
                             // A subscriber owns the new connection unless it cancels. A cancelled
-                            // connection is disposed here.
+                            // connection is disposed and its client socket closed here.
                             if (incoming.Canceled)
                             {
                                 newConnection.Dispose();
+                                s.Close();
                                 e.State = IncomingConnectionState.Rejected;
                             }
                             else

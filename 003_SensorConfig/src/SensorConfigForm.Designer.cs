@@ -632,7 +632,8 @@ namespace SensorConfig
             resources.GetString("Speed_combo.Items4"),
             resources.GetString("Speed_combo.Items5"),
             resources.GetString("Speed_combo.Items6"),
-            resources.GetString("Speed_combo.Items7")});
+            resources.GetString("Speed_combo.Items7"),
+            resources.GetString("Speed_combo.Items8")});
             this.Speed_combo.Name = "Speed_combo";
             // 
             // label1

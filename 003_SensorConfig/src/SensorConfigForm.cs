@@ -134,9 +134,9 @@ namespace SensorConfig
                 
              
                 // Turns a name produced by ChangeCommPortList back into the bare port name: "USB
-                // Serial Port (COM5)" gives "COM5". LastIndexOf picks the last "(COM" if there is
-                // more than one. Text without "(COM" is already a bare name.
-                int zaciatok = CommPort_combo.Text.LastIndexOf("(COM");
+                // Serial Port (COM5)" gives "COM5". LastIndexOf picks the last "(" if there is
+                // more than one. Text without "(" is already a bare name.
+                int zaciatok = CommPort_combo.Text.LastIndexOf("(");
                 if(zaciatok!=-1)
                 {
                     int koniec = CommPort_combo.Text.IndexOf(")",zaciatok);
@@ -698,7 +698,7 @@ namespace SensorConfig
 
             /* Communication Structure */
 
-            int zaciatok = CommPort_combo.Text.LastIndexOf("(COM");
+            int zaciatok = CommPort_combo.Text.LastIndexOf("(");
             if (zaciatok != -1)
             {
                 int koniec = CommPort_combo.Text.IndexOf(")", zaciatok);

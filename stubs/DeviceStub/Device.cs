@@ -34,6 +34,8 @@ namespace DeviceStub
 		/// <summary>Requests of a session that has not logged in get a negative confirmation.</summary>
 		public bool RequireLogin;
 		public bool Verbose;
+		/// <summary>How many of the masters' next data packets the line loses (to show retransmission).</summary>
+		public int Lose;
 
 		/// <summary>User number -> password and access level (1-3 read/write, 4-5 read/force, 6+ all).</summary>
 		public readonly Dictionary<uint, KeyValuePair<string, byte>> Users = new Dictionary<uint, KeyValuePair<string, byte>>();

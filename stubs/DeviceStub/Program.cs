@@ -33,7 +33,7 @@ namespace DeviceStub
 				case "dial":
 					IPAddress local = null;
 					int first = 3;
-					if (args.Length > 3 && IPAddress.TryParse(args[3], out local))
+					if (args.Length > 3 && args[3].IndexOfAny(new[] { '.', ':' }) >= 0 && IPAddress.TryParse(args[3], out local))
 						first = 4;
 					uint[] ioas = args.Skip(first).Select(uint.Parse).ToArray();
 					Session session = device.DialIn(args[1], int.Parse(args[2]), local, ioas);

@@ -218,6 +218,11 @@ namespace DeviceStub
 					}
 					break;
 				case PacketL4.CTR_Data:
+					if (device.Lose > 0)
+					{
+						device.Lose--;
+						break;
+					}
 					if (receivedAny && packet.Id != (lastReceivedId + 1) % 256)
 					{
 						// out of sequence: name the last id taken in order, as the master's layer 4 does

@@ -1,6 +1,6 @@
 // SensorStub: a stand-in for the sensor device that SensorConfig (003) talks to over a serial
 // line. It is not the device: it runs under Mono on one end of a pty pair made by socat and
-// answers the requests SensorConfig sends (see shared notes, sensor-protocol.md) from its own
+// answers the requests SensorConfig sends (003_SensorConfig/src/Source/Base/Connection.cs) from its own
 // registers: address, identification, measured values and configuration.
 //
 // A pty has no line speed of its own, so the device's speed is checked against the speed the
@@ -270,9 +270,9 @@ namespace SensorStub
 					int n = (int)Native.read(fd, chunk, (IntPtr)chunk.Length);
 					if (n <= 0)
 					{
-						// The other end is closed for now (EIO on a pty): wait and listen again.
-						System.Threading.Thread.Sleep(100);
-						break;
+						// The pair is gone (socat ended).
+						Log("I: line closed");
+						return 0;
 					}
 
 					n = Math.Min(n, buffer.Length - count);

@@ -17,11 +17,12 @@ namespace EvrivikProtocols.Tests
 			using (Link link = new Link(user, password))
 			{
 				List<string> authenticated = new List<string>();
-				link.Connection.UserAuthenticated += (s, e) => authenticated.Add(e.UserName);
+				link.Connection.UserAuthenticated += (s, e) => { lock (authenticated) authenticated.Add(e.UserName); };
 				Assert.True(link.Connect());
+				Assert.True(Link.WaitFor(() => authenticated.Count > 0));
 				Assert.True(link.Connection.IsAuthenticated);
 				Assert.Equal(right, link.Connection.AccessRight);
-				Assert.Equal(new[] { user }, authenticated);
+				Assert.Equal(new[] { user }, authenticated.ToArray());
 				Assert.Equal(user, link.Device.Sessions[0].User);
 			}
 		}
@@ -44,6 +45,20 @@ namespace EvrivikProtocols.Tests
 				Assert.True(link.Connection.IsAuthenticated);
 				Assert.Equal(new[] { "login refused, user 1", "login refused, user 1", "login user 1" }, link.Device.SecurityLog.Select(e => e.Value));
 				link.Ok(link.Connection.CreateGetDataAction(false, 103));
+			}
+		}
+
+		[Fact]
+		public void WithoutStoredCredentialsTheCallerIsAskedBeforeTheFirstLogin()
+		{
+			using (Link link = new Link(null, null))
+			{
+				int asked = 0;
+				link.Connection.CredentialsNeeded += (s, e) => { asked++; e.UserName = "2"; e.Password = "2222"; };
+				Assert.True(link.Connect());
+				Assert.Equal(1, asked);
+				Assert.Equal(new[] { "login user 2" }, link.Device.SecurityLog.Select(e => e.Value));
+				Assert.Equal("2", link.Connection.UserName);
 			}
 		}
 

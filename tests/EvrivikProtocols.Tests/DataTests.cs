@@ -32,6 +32,22 @@ namespace EvrivikProtocols.Tests
 			}
 		}
 
+		[Theory]
+		[InlineData(1, 1)]
+		[InlineData(3, 3)]
+		[InlineData(4, 7)]
+		public void TheIOASizeOfTheSettingsIsUsedOnTheWireUpToFourBytes(int deviceSize, int settingsSize)
+		{
+			using (Link link = new Link())
+			{
+				link.Device.IOASize = deviceSize;
+				link.Settings.Layer7IOASize = settingsSize;
+				Assert.True(link.Connect());
+				Assert.Equal(deviceSize, link.Connection.IOASize);
+				Assert.Equal(1000u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
+			}
+		}
+
 		[Fact]
 		public void ActualDataReadsEveryDataPoint()
 		{
@@ -211,8 +227,25 @@ namespace EvrivikProtocols.Tests
 					link.Run(action);
 					Assert.Equal(ActionState.CompletedError, action.State);
 					Assert.Equal(Action.Error_Activation, action.ErrorCode);
+					Assert.Contains("COT " + (action[0].Packet.COT | 0x40), action.ErrorMessage);
 				}
 				Assert.Equal((byte)0, link.Device.Points[100].Value);
+			}
+		}
+
+		[Fact]
+		public void ALostPacketIsSentAgainAfterTheRetryTimeout()
+		{
+			using (Link link = new Link())
+			{
+				link.Settings.Layer4RetryTimeout = 300;
+				System.Collections.Generic.List<PacketL4> sent = new System.Collections.Generic.List<PacketL4>();
+				link.Connection.PacketL4Sent += (s, p) => { lock (sent) sent.Add(p); };
+				Assert.True(link.Connect());
+				link.Device.Lose = 1;
+				Assert.Equal(1000u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
+				lock (sent)
+					Assert.Equal(2, sent.Count(p => p.Control == PacketL4.CTR_Data && p.Id == 0));
 			}
 		}
 

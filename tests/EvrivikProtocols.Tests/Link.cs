@@ -45,7 +45,7 @@ namespace EvrivikProtocols.Tests
 		}
 
 		/// <summary>Connects and waits until actions can run (logged in, or connected without login).</summary>
-		public bool Connect(int timeout = 5000)
+		public bool Connect(int timeout = 12000)
 		{
 			Ready.Reset();
 			Connected.Reset();

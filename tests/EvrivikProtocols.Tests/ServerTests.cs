@@ -17,7 +17,8 @@ namespace EvrivikProtocols.Tests
 		private readonly Device device = new Device();
 		private readonly List<IncomingConnectionState> incoming = new List<IncomingConnectionState>();
 		private readonly List<Connection> clients = new List<Connection>();
-		private bool answer = true;
+		private bool answer = true, cancel;
+		private uint skipped;
 
 		public ServerTests()
 		{
@@ -28,16 +29,20 @@ namespace EvrivikProtocols.Tests
 			{
 				Connection client = e.Client;
 				client.Error += (s2, e2) => { };
+				e.Canceled = cancel;
 				if (answer)
 				{
 					client.PacketGetData += (s2, e2) => { };
 					client.ActualDataNeeded += (s2, e2) =>
 					{
 						PacketL7 p = (PacketL7)e2.Packet;
+						e2.Cancel = p.Data[0].IOA == skipped;
 						p.ValueType = PacketL7ValueType.Counter;
 						p.Data[0].CounterValue = p.Data[0].IOA * 10;
 					};
 				}
+				if (cancel)
+					return;
 				lock (clients)
 					clients.Add(client);
 				client.Connect(e.Settings);
@@ -69,6 +74,28 @@ namespace EvrivikProtocols.Tests
 		}
 
 		[Fact]
+		public void AValueCancelledInActualDataNeededIsLeftOut()
+		{
+			skipped = 8;
+			Listen();
+			Session session = device.DialIn("127.0.0.1", settings.Port, null, 7, 8, 9);
+			Assert.True(Link.WaitFor(() => session.Received.Count == 2, 5000), "no answer");
+			Assert.Equal(new uint[] { 7, 9 }, session.Received.Keys.OrderBy(k => k).ToArray());
+			Assert.False(session.Refused);
+		}
+
+		[Fact]
+		public void ACancelledIncomingConnectionIsRejectedAndClosed()
+		{
+			cancel = true;
+			Listen();
+			Session session = device.DialIn("127.0.0.1", settings.Port, null);
+			Assert.True(Link.WaitFor(() => incoming.Count == 1));
+			Assert.Equal(IncomingConnectionState.Rejected, incoming[0]);
+			Assert.True(Link.WaitFor(() => !session.IsOpen), "the rejected link stays open");
+		}
+
+		[Fact]
 		public void WithoutAPacketGetDataHandlerTheRequestIsRefused()
 		{
 			answer = false;
@@ -90,6 +117,14 @@ namespace EvrivikProtocols.Tests
 			Assert.Equal(new[] { IncomingConnectionState.Accepted, IncomingConnectionState.Rejected_MaxClients }, incoming.ToArray());
 			Assert.True(Link.WaitFor(() => !second.IsOpen), "the refused link stays open");
 			Assert.True(first.IsOpen);
+
+			// a client that leaves frees its place
+			first.Close();
+			Assert.True(Link.WaitFor(() => incoming.Count == 3));
+			Assert.Equal(IncomingConnectionState.Disconnected, incoming[2]);
+			Session third = device.DialIn("127.0.0.1", settings.Port, null, 7);
+			Assert.True(Link.WaitFor(() => third.Received.Count == 1, 5000), "no answer to the next client");
+			Assert.Equal(IncomingConnectionState.Accepted, incoming[3]);
 		}
 
 		[Fact]

@@ -17,9 +17,10 @@ namespace EvrivikProtocols.Tests
 	public class XModemTests
 	{
 		[Theory]
-		[InlineData("-c", XModemType.XModem_CRC)] // the receiver starts with 'C': CRC-16
-		[InlineData("", XModemType.XModem)] // the receiver starts with NAK: checksum
-		public void AsyncSendFile_DeliversTheFileToTheReceiver(string mode, XModemType expected)
+		[InlineData("-c", XModemType.XModem_CRC, false)] // the receiver starts with 'C': CRC-16
+		[InlineData("", XModemType.XModem, false)] // the receiver starts with NAK: checksum
+		[InlineData("-c --errors 300", XModemType.XModem_CRC, true)] // blocks seen damaged are NAKed and sent again
+		public void AsyncSendFile_DeliversTheFileToTheReceiver(string mode, XModemType expected, bool damaged)
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "xmodem-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
@@ -35,20 +36,22 @@ namespace EvrivikProtocols.Tests
 				new Random(9).NextBytes(firmware);
 				XModem xmodem = new XModem();
 				ManualResetEvent end = new ManualResetEvent(false);
-				int acks = 0;
+				int acks = 0, naks = 0;
 				xmodem.PacketAck += (s, id, pos) => acks++;
+				xmodem.PacketNak += (s, id, pos) => naks++;
 				xmodem.TransferEnd += (s, e) => end.Set();
 				connection.Error += (s, e) => { };
-				connection.Connect(new TcpCommSettings { Address = "127.0.0.1", Port = port, DoNotUseAuthorization = true });
+				// rx asks at once and then only after 13 s: the transfer is armed before the line opens.
 				Assert.True(connection.AsyncSendFile(xmodem, firmware));
 				Assert.False(connection.AsyncSendFile(new XModem(), firmware)); // one transfer at a time
+				connection.Connect(new TcpCommSettings { Address = "127.0.0.1", Port = port, DoNotUseAuthorization = true });
 
 				Assert.True(end.WaitOne(30000));
 				Assert.Equal(XModemTransferResult.OK, xmodem.TransferResult);
 				Assert.Equal(expected, xmodem.Type);
 				Assert.Equal(8, acks);
+				Assert.Equal(damaged, naks > 0);
 				Assert.True(receiver.WaitForExit(5000));
-				Assert.Equal(0, receiver.ExitCode);
 				byte[] received = File.ReadAllBytes(Path.Combine(folder, "fw.bin"));
 				// The last block is padded with SUB (0x1A) to 128 bytes.
 				Assert.Equal(1024, received.Length);

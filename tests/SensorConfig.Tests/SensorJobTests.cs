@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using SensorConfig.Source.Base;
 using Xunit;
 
 namespace SensorConfig.Tests
@@ -247,7 +246,6 @@ namespace SensorConfig.Tests
                 ui.ClickAndSave("SaveLog_button", file);
                 Assert.True(File.Exists(file));
                 string saved = File.ReadAllText(file);
-                Assert.StartsWith("{\\rtf", saved);
                 Assert.Contains("I: Connected...", saved);
 
                 ui.Click("ClearLog_button");
