@@ -27,7 +27,7 @@ namespace SensorConfig.Tests
                 "# Communication Speed #", "5", "2", "1", "1", "200", "", "600", "650", "30", "40", "5A", "4", "0.05", "3", "2", "7" });
             using (FormDriver ui = new FormDriver(true))
             {
-                var counts = new[] { ("Speed_combo", 8), ("Parity_combo", 5), ("StopBits_combo", 3), ("DataBits_combo", 3),
+                var counts = new[] { ("Speed_combo", 9), ("Parity_combo", 5), ("StopBits_combo", 3), ("DataBits_combo", 3),
                     ("CommTimeOut_combo", 16), ("BurstDelay_comboBox", 16), ("BurstCharRepeat_comboBox", 15), ("SimpleRepeat_comboBox", 10),
                     ("BurstRepeat_comboBox", 10), ("ReadTimerSet_comboBox", 16), ("ConfigCPU_comboBox", 8), ("TempSensorResolution_comboBox", 4),
                     ("RHResolution_comboBox", 2), ("SensorType_comboBox", 1), ("AdresaZariadenia_ComboBox", 256), ("RTSTimeout_comboBox", 301) };
