@@ -9,7 +9,7 @@ namespace Evrivik.Protocols
             Connection = connection;
         }
 
-        public Connection Connection { get; set; }
+        public Connection Connection { get; private set; }
     }
 
     /// <summary>

@@ -16,15 +16,14 @@ namespace Evrivik.Protocols
     /// </summary>
     public class PacketL7Data
     {
-        private PacketL7 parent;
         private ulong value;
         private float analogValue;
         private byte[] data;
         private string longBinaryHeaderFileName = string.Empty;
 
+        /// <param name="parent">The packet the item is for; it is not kept (the packet writes its items).</param>
         public PacketL7Data(PacketL7 parent)
         {
-            this.parent = parent;
         }
 
         public uint IOA { get; set; }
@@ -98,7 +97,6 @@ namespace Evrivik.Protocols
         public PacketL7Data Clone(PacketL7 newParent)
         {
             PacketL7Data result = (PacketL7Data)MemberwiseClone();
-            result.parent = newParent;
             if (data != null)
             {
                 result.data = (byte[])data.Clone();

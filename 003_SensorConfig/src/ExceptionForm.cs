@@ -20,14 +20,12 @@ namespace SensorConfig
 
 			// The exception may be null when the ExceptionObject is not an Exception.
 			Label message = new Label();
-			message.Name = "message";
 			message.Dock = DockStyle.Top;
 			message.Height = 60;
 			message.Padding = new Padding(8);
 			message.Text = (exception != null) ? exception.Message : "No exception information is available.";
 
 			TextBox details = new TextBox();
-			details.Name = "details";
 			details.Dock = DockStyle.Fill;
 			details.Multiline = true;
 			details.ReadOnly = true;

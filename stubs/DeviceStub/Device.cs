@@ -44,7 +44,6 @@ namespace DeviceStub
 		public readonly List<Tuple<uint, DateTime, object>> Archive = new List<Tuple<uint, DateTime, object>>();
 		public readonly List<KeyValuePair<DateTime, string>> SystemLog = new List<KeyValuePair<DateTime, string>>();
 		public readonly List<KeyValuePair<DateTime, string>> SecurityLog = new List<KeyValuePair<DateTime, string>>();
-		public readonly List<string> Files = new List<string> { "A:\\CONFIG.BIN", "A:\\USERS.BIN", "B:\\LOG.TXT" };
 		public readonly List<Session> Sessions = new List<Session>();
 
 		public TimeSpan ClockOffset;
@@ -282,8 +281,6 @@ namespace DeviceStub
 						ok &= request.ValueType == PacketL7ValueType.ShortBinary && drive.Length > 0;
 						if (ok)
 						{
-							lock (this)
-								Files.RemoveAll(f => f.StartsWith(drive, StringComparison.OrdinalIgnoreCase));
 							FormatCount++;
 							Log(SystemLog, "format " + drive);
 						}
@@ -464,8 +461,8 @@ namespace DeviceStub
 
 		private byte[] SystemVariables()
 		{
-			return Encoding.ASCII.GetBytes(string.Format("BaudRate={0}\nModem={1}\nRestarts={2}\nFormats={3}\nFiles={4}\n",
-				BaudRate, ModemOn ? 1 : 0, RestartCount, FormatCount, Files.Count));
+			return Encoding.ASCII.GetBytes(string.Format("BaudRate={0}\nModem={1}\nRestarts={2}\nFormats={3}\n",
+				BaudRate, ModemOn ? 1 : 0, RestartCount, FormatCount));
 		}
 
 		private byte[] LogText(List<KeyValuePair<DateTime, string>> log, uint from, uint to)
@@ -481,7 +478,7 @@ namespace DeviceStub
 			return Encoding.ASCII.GetBytes(sb.ToString());
 		}
 
-		public static void PutValue(PacketL7Data item, PacketL7ValueType type, object value)
+		private static void PutValue(PacketL7Data item, PacketL7ValueType type, object value)
 		{
 			switch (type)
 			{
@@ -495,7 +492,7 @@ namespace DeviceStub
 			}
 		}
 
-		public static object GetValue(PacketL7Data item, PacketL7ValueType type)
+		internal static object GetValue(PacketL7Data item, PacketL7ValueType type)
 		{
 			switch (type)
 			{

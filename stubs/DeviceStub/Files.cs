@@ -22,7 +22,7 @@ namespace DeviceStub
 		public long DriveSize = 1 << 20;
 
 		/// <summary>The files the service IOAs read and write.</summary>
-		public static readonly Dictionary<uint, string> ServiceFiles = new Dictionary<uint, string>
+		private static readonly Dictionary<uint, string> ServiceFiles = new Dictionary<uint, string>
 		{
 			{ 1, "A:\\SOFTWARE.BIN" }, { 2, "A:\\CONFIG.BIN" }, { 12, "A:\\USERS.BIN" },
 			{ 13, "A:\\CALIB.BIN" }, { 24, "A:\\EEPROM.BIN" }, { 3001, "A:\\RFI.BIN" },
@@ -84,7 +84,7 @@ namespace DeviceStub
 			}
 			if (command && item.IOA == 72)
 			{
-				// format: the drive's files go, then Handle removes them from the list and confirms
+				// format: the drive's files go, then Handle confirms
 				string drive = PathOf(CString(item.Data) + "\\");
 				if (Directory.Exists(drive))
 					Directory.Delete(drive, true);
@@ -149,9 +149,6 @@ namespace DeviceStub
 					string path = PathOf(upload.Name);
 					Directory.CreateDirectory(Path.GetDirectoryName(path));
 					File.WriteAllBytes(path, upload.Data.ToArray());
-					lock (this)
-						if (!Files.Contains(upload.Name, StringComparer.OrdinalIgnoreCase))
-							Files.Add(upload.Name);
 					Log(SystemLog, string.Format("{0} written, {1} bytes", upload.Name, upload.Size));
 					return;
 				}
@@ -171,9 +168,6 @@ namespace DeviceStub
 					string to = PathOf(argument);
 					Directory.CreateDirectory(Path.GetDirectoryName(to));
 					File.Copy(PathOf(name), to, true);
-					lock (this)
-						if (!Files.Contains(argument, StringComparer.OrdinalIgnoreCase))
-							Files.Add(argument);
 					Log(SystemLog, string.Format("{0} copied to {1}", name, argument));
 					return true;
 				default: // 67 delete
@@ -182,8 +176,6 @@ namespace DeviceStub
 					string[] found = Directory.Exists(folder) ? Directory.GetFiles(folder, Path.GetFileName(path)) : new string[0];
 					foreach (string file in found)
 						File.Delete(file);
-					lock (this)
-						Files.RemoveAll(f => found.Contains(PathOf(f)));
 					Log(SystemLog, string.Format("delete {0}: {1} files", argument, found.Length));
 					return found.Length > 0;
 			}

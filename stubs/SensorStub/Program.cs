@@ -1,5 +1,5 @@
 // SensorStub: a stand-in for the sensor device that SensorConfig (003) talks to over a serial
-// line. It is not the device: it runs under Mono on one end of a pty pair made by socat and
+// line. It is not the device: it runs under Mono on one end of a raw pty pair made by socat and
 // answers the requests SensorConfig sends (003_SensorConfig/src/Source/Base/Connection.cs) from its own
 // registers: address, identification, measured values and configuration.
 //
@@ -29,8 +29,6 @@ namespace SensorStub
 		/// 0x16-0x17 identification.
 		/// </summary>
 		public readonly ushort[] Registers = new ushort[0x20];
-
-		private static readonly int[] Writable = { 0x08, 0x0A, 0x0B, 0x0C, 0x10, 0x11, 0x12 };
 
 		public int Address
 		{
@@ -109,10 +107,9 @@ namespace SensorStub
 			}
 
 			// FC16: write count registers; the reply echoes address, register and count.
-			if (count < 1 || f[s + 6] != 2 * count || Array.IndexOf(Writable, register) < 0
-				|| (register == 0x08 && (f[s + 8] == 0 || count != 1)))
+			if (count < 1 || f[s + 6] != 2 * count || register + count > Registers.Length)
 				return Frame(new byte[] { (byte)Address, 0x90, 0x02 });
-			for (int i = 0; i < count && register + i < Registers.Length; i++)
+			for (int i = 0; i < count; i++)
 				Registers[register + i] = (ushort)((f[s + 7 + 2 * i] << 8) | f[s + 8 + 2 * i]);
 			return Frame(new byte[] { (byte)Address, 0x10, f[s + 2], f[s + 3], f[s + 4], f[s + 5] });
 		}
@@ -158,12 +155,6 @@ namespace SensorStub
 
 		[DllImport("libc", SetLastError = true)]
 		public static extern int tcgetattr(int fd, byte[] termios);
-
-		[DllImport("libc", SetLastError = true)]
-		public static extern int tcsetattr(int fd, int when, byte[] termios);
-
-		[DllImport("libc")]
-		public static extern void cfmakeraw(byte[] termios);
 
 		[DllImport("libc")]
 		public static extern uint cfgetospeed(byte[] termios);
@@ -242,13 +233,6 @@ namespace SensorStub
 			{
 				Console.Error.WriteLine("SensorStub: cannot open " + port + " (errno " + Marshal.GetLastWin32Error() + ")");
 				return 1;
-			}
-
-			byte[] termios = new byte[256];
-			if (Native.tcgetattr(fd, termios) == 0)
-			{
-				Native.cfmakeraw(termios);
-				Native.tcsetattr(fd, 0, termios);
 			}
 
 			int lineFd = line == null ? -1 : Native.open(line, Native.O_RDWR | Native.O_NOCTTY | Native.O_NONBLOCK);

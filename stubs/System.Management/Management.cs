@@ -12,35 +12,18 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-	public class ManagementBaseObject
+	public class ManagementObject
 	{
 		private readonly Dictionary<string, object> properties;
 
-		internal ManagementBaseObject(Dictionary<string, object> properties)
+		internal ManagementObject(Dictionary<string, object> properties)
 		{
 			this.properties = properties;
 		}
 
 		public object GetPropertyValue(string propertyName)
 		{
-			object value;
-			if (!properties.TryGetValue(propertyName, out value))
-				throw new ManagementException("Not found");
-			return value;
-		}
-	}
-
-	public class ManagementObject : ManagementBaseObject
-	{
-		internal ManagementObject(Dictionary<string, object> properties) : base(properties)
-		{
-		}
-	}
-
-	public class ManagementException : SystemException
-	{
-		public ManagementException(string message) : base(message)
-		{
+			return properties[propertyName];
 		}
 	}
 
@@ -75,11 +58,9 @@ namespace System.Management
 		/// </summary>
 		public ManagementObjectCollection Get()
 		{
-			Match m = Regex.Match(queryString, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*(?:WHERE\s+(\w+)\s*=\s*'([^']*)'\s*)?$", RegexOptions.IgnoreCase);
+			Match m = Regex.Match(queryString, @"^\s*SELECT\s+\*\s+FROM\s+Win32_PnPEntity\s*(?:WHERE\s+(\w+)\s*=\s*'([^']*)'\s*)?$", RegexOptions.IgnoreCase);
 			if (!m.Success)
-				throw new ManagementException("Invalid query");
-			if (!string.Equals(m.Groups[1].Value, "Win32_PnPEntity", StringComparison.OrdinalIgnoreCase))
-				throw new ManagementException("Invalid class");
+				throw new ArgumentException("Invalid query: " + queryString);
 
 			List<ManagementObject> result = new List<ManagementObject>();
 			DirectoryInfo ttys = new DirectoryInfo("/sys/class/tty");
@@ -93,14 +74,8 @@ namespace System.Management
 					Dictionary<string, object> properties = new Dictionary<string, object>();
 					properties["Name"] = Describe(device) + " (/dev/" + tty.Name + ")";
 					properties["ClassGuid"] = PortsClassGuid;
-					if (m.Groups[2].Success)
-					{
-						object value;
-						if (!properties.TryGetValue(m.Groups[2].Value, out value))
-							throw new ManagementException("Invalid query");
-						if (!string.Equals((string)value, m.Groups[3].Value, StringComparison.OrdinalIgnoreCase))
-							continue;
-					}
+					if (m.Groups[1].Success && !string.Equals((string)properties[m.Groups[1].Value], m.Groups[2].Value, StringComparison.OrdinalIgnoreCase))
+						continue;
 					result.Add(new ManagementObject(properties));
 				}
 			return new ManagementObjectCollection(result);

@@ -121,9 +121,9 @@ namespace Evrivik.Tests
             Assert.Equal(new Size(100, grid.Rows[0].Height - 1), bar.Size);
             Assert.Equal(new Size(1, 1), ((Image)grid[0, 1].FormattedValue).Size);
 
-            VerticalProgressBar vertical = new VerticalProgressBar() { Value = 30 };
-            form.Controls.Add(vertical);
-            Assert.Equal(30, vertical.Value);
+            // PBS_VERTICAL in the window style.
+            CreateParams p = (CreateParams)typeof(Control).GetProperty("CreateParams", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new VerticalProgressBar());
+            Assert.Equal(4, p.Style & 4);
         }
 
         [Fact]

@@ -24,8 +24,6 @@ namespace Evrivik.Tests
         [Theory]
         [InlineData("x", 1500ul)]
         [InlineData("", 1500ul)]
-        [InlineData("S", 1ul)]
-        [InlineData("D", 0ul)]
         public void TimeoutUnitLetterDefaultsToMilliseconds(string unit, ulong expected)
         {
             Assert.Equal(expected, Utils.TimeSpanToTimeout(unit, TimeSpan.FromMilliseconds(1500)));

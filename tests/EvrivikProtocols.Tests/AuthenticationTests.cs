@@ -9,12 +9,13 @@ namespace EvrivikProtocols.Tests
 	/// <summary>Job 4: login (control 16 answered 17 or 18), CredentialsNeeded, AccessRight, Logout, DoNotUseAuthorization.</summary>
 	public class AuthenticationTests
 	{
-		[Theory]
-		[InlineData("1", "1234", AccessRight.Read | AccessRight.Write | AccessRight.Force)]
-		[InlineData("2", "2222", AccessRight.Read | AccessRight.Force)]
-		public void AKnownUserLogsInWithTheDevicesAccessRight(string user, string password, AccessRight right)
+		[Fact]
+		public void AKnownUserLogsInWithTheDevicesAccessRight()
 		{
-			using (Link link = new Link(user, password))
+			// User 2 has less than Full, layer 4's right before a login.
+			string user = "2";
+			AccessRight right = AccessRight.Read | AccessRight.Force;
+			using (Link link = new Link(user, "2222"))
 			{
 				List<string> authenticated = new List<string>();
 				link.Connection.UserAuthenticated += (s, e) => { lock (authenticated) authenticated.Add(e.UserName); };
@@ -44,6 +45,8 @@ namespace EvrivikProtocols.Tests
 				Assert.Equal(1, asked);
 				Assert.True(link.Connection.IsAuthenticated);
 				Assert.Equal(new[] { "login refused, user 1", "login refused, user 1", "login user 1" }, link.Device.SecurityLog.Select(e => e.Value));
+				// The credentials that logged in are kept in the settings, which were not edited since Connect.
+				Assert.Equal("1234", link.Settings.Password);
 				link.Ok(link.Connection.CreateGetDataAction(false, 103));
 			}
 		}
@@ -54,11 +57,14 @@ namespace EvrivikProtocols.Tests
 			using (Link link = new Link(null, null))
 			{
 				int asked = 0;
-				link.Connection.CredentialsNeeded += (s, e) => { asked++; e.UserName = "2"; e.Password = "2222"; };
+				// Settings edited after Connect keep the edit: the login's credentials are not written over them.
+				link.Connection.CredentialsNeeded += (s, e) => { asked++; e.UserName = "2"; e.Password = "2222"; link.Settings.Name = "edited"; };
 				Assert.True(link.Connect());
 				Assert.Equal(1, asked);
 				Assert.Equal(new[] { "login user 2" }, link.Device.SecurityLog.Select(e => e.Value));
 				Assert.Equal("2", link.Connection.UserName);
+				Assert.True(Link.WaitFor(() => link.Connection.IsAuthenticated));
+				Assert.Null(link.Settings.UserName);
 			}
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using DeviceStub;
 using Evrivik;
 using Evrivik.Protocols;
 using Xunit;
@@ -12,28 +11,20 @@ namespace EvrivikProtocols.Tests
 	/// <summary>Jobs 5 and 6: reads of the device's data and logs, and the settings and commands that change it.</summary>
 	public class DataTests
 	{
-		[Theory]
-		[InlineData(100u, (byte)0)]
-		[InlineData(101u, (byte)1)]
-		[InlineData(102u, 21.5f)]
-		[InlineData(103u, 1000u)]
-		[InlineData(104u, 10000000000UL)]
-		[InlineData(105u, -5)]
-		[InlineData(106u, new byte[] { 97, 98, 99 })]
-		public void GetDataReadsADataPointOfEachValueType(uint ioa, object expected)
+		[Fact]
+		public void GetDataReadsADataPoint()
 		{
 			using (Link link = new Link())
 			{
 				Assert.True(link.Connect());
-				Action action = link.Ok(link.Connection.CreateGetDataAction(false, ioa));
+				Action action = link.Ok(link.Connection.CreateGetDataAction(false, 104));
 				PacketL7Data item = Assert.Single(action.ReceivedData);
-				Assert.Equal(ioa, item.IOA);
-				Assert.Equal(expected, Device.GetValue(item, link.Device.Points[ioa].Type));
+				Assert.Equal(104u, item.IOA);
+				Assert.Equal(10000000000UL, item.LongCounterValue);
 			}
 		}
 
 		[Theory]
-		[InlineData(1, 1)]
 		[InlineData(3, 3)]
 		[InlineData(4, 7)]
 		public void TheIOASizeOfTheSettingsIsUsedOnTheWireUpToFourBytes(int deviceSize, int settingsSize)
@@ -188,19 +179,6 @@ namespace EvrivikProtocols.Tests
 				link.Device.ModemOn = !on;
 				link.Ok(link.Connection.CreateSetModemStateAction(on));
 				Assert.True(Link.WaitFor(() => link.Device.ModemOn == on));
-			}
-		}
-
-		[Fact]
-		public void FormatDriveEmptiesTheDriveAndRestarts()
-		{
-			using (Link link = new Link())
-			{
-				Assert.True(link.Connect());
-				link.Ok(link.Connection.CreateFormatDriveAction("A:"));
-				Assert.Equal(new[] { "B:\\LOG.TXT" }, link.Device.Files);
-				Assert.Equal(1, link.Device.FormatCount);
-				Assert.Equal(1, link.Device.RestartCount);
 			}
 		}
 

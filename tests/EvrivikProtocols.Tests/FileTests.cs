@@ -113,16 +113,17 @@ namespace EvrivikProtocols.Tests
 		}
 
 		[Fact]
-		public void FormatDrive_RemovesTheDrivesFiles_OnlyThere()
+		public void FormatDrive_RemovesTheDrivesFiles_OnlyThere_AndRestarts()
 		{
 			using (Link link = new Link())
 			{
 				Assert.True(link.Connect());
 				link.Ok(link.Connection.CreateWriteServiceBinaryAction(65, "C:\\X.BIN", Content(10, 3)));
 				link.Ok(link.Connection.CreateSendConfigurationAction(Content(10, 4)));
-				link.Run(link.Connection.CreateFormatDriveAction("C:"));
-				Assert.True(Link.WaitFor(() => !File.Exists(link.Device.PathOf("C:\\X.BIN"))));
+				link.Ok(link.Connection.CreateFormatDriveAction("C:"));
+				Assert.False(File.Exists(link.Device.PathOf("C:\\X.BIN")));
 				Assert.True(File.Exists(link.Device.PathOf("A:\\CONFIG.BIN")));
+				Assert.Equal(1, link.Device.RestartCount);
 				Clean(link);
 			}
 		}

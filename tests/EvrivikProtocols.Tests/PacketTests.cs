@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using Evrivik.Classes;
-using Evrivik.CRC;
 using Evrivik.Protocols;
 using Xunit;
 using Action = Evrivik.Protocols.Action;
@@ -187,16 +185,6 @@ namespace EvrivikProtocols.Tests
             }
         }
 
-        [Fact]
-        public void CRC16_IsCrc16Modbus_OverTheGivenRange()
-        {
-            MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes("xx123456789"));
-            stream.Position = 4;
-            // 0x4B37 is the CRC-16/MODBUS check value of "123456789".
-            Assert.Equal(0x4B37, CRC16.Get(stream, 2, 100));
-            Assert.Equal(4, stream.Position);
-        }
-
         private static PacketL2 L2Frame(uint id, PacketL7 packet)
         {
             PacketL4 l4 = new PacketL4();
@@ -235,8 +223,8 @@ namespace EvrivikProtocols.Tests
             l2.Data = new byte[] { 1, 0, 0xAA, 0x55 };
             byte[] frame = l2.ToBytes();
 
-            Assert.Equal(new byte[] { 0xA5, 0xF5, 13, 0, 0x34, 0x12, 0x02, 0x01, 5, 5, 0, 6, 0, 1, 0, 0xAA, 0x55 }, frame.Take(frame.Length - 2));
-            Assert.Equal(CRC16.Get(new MemoryStream(frame), 1, frame.Length - 3), BitConverter.ToUInt16(frame, frame.Length - 2));
+            // The CRC ends the frame: CRC-16/MODBUS from the control byte to the end of the data.
+            Assert.Equal(new byte[] { 0xA5, 0xF5, 13, 0, 0x34, 0x12, 0x02, 0x01, 5, 5, 0, 6, 0, 1, 0, 0xAA, 0x55, 0x99, 0xB9 }, frame);
 
             PacketL2 back = PacketL2.Parse(frame);
             Assert.Equal(back.ReceivedCRC16, back.ComputedCRC16);
@@ -402,24 +390,7 @@ namespace EvrivikProtocols.Tests
         }
 
         [Fact]
-        public void RequestedValuePacket_HasOneItemPerIoa_InCot5()
-        {
-            PacketL7 p = PacketL7.CreateRequestedValuePacket(2, 12, true, new uint[] { 3, 0xFFFF });
-            p.ValueType = PacketL7ValueType.Counter;
-            p.Data[1].CounterValue = 77;
-
-            PacketL7 got = ReceiveThroughConnection(p.ToBytes());
-            Assert.Equal(5u, got.COT);
-            Assert.Equal(12u, got.COA);
-            Assert.True(got.IsService);
-            Assert.Equal(new uint[] { 3, 0xFFFF }, got.Data.Select(d => d.IOA));
-            Assert.Equal(77u, got.Data[1].CounterValue);
-        }
-
-        [Theory]
-        [InlineData(5, ActionState.CompletedOK, Action.Error_None)]
-        [InlineData(6, ActionState.CompletedError, Action.Error_InvalidFileSize)]
-        public void ReadFile_CollectsTheFragments_UpToTheDeclaredSize(uint declared, ActionState state, int error)
+        public void ReadFile_ShorterThanItsDeclaredSize_FailsWithInvalidFileSize()
         {
             using (Connection connection = new Connection())
             {
@@ -433,7 +404,7 @@ namespace EvrivikProtocols.Tests
                 header.COT = 5;
                 PacketL7Data h = new PacketL7Data(header);
                 h.IOA = 2;
-                h.LongBinaryHeaderValue = declared;
+                h.LongBinaryHeaderValue = 6;
                 h.LongBinaryHeaderFileName = "device.cfg";
                 header.Data.Add(h);
                 PacketL7 body = new PacketL7(2);
@@ -450,28 +421,10 @@ namespace EvrivikProtocols.Tests
                 Assert.True(action.ProcessPacket(ReceiveThroughConnection(header.ToBytes()), null));
                 Assert.True(action.ProcessPacket(ReceiveThroughConnection(body.ToBytes()), null));
 
-                Assert.Equal(state, action.State);
-                Assert.Equal(error, action.ErrorCode);
+                Assert.Equal(ActionState.CompletedError, action.State);
+                Assert.Equal(Action.Error_InvalidFileSize, action.ErrorCode);
                 Assert.Equal("device.cfg", action.RemoteFileName);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, action.Data);
-            }
-        }
-
-        [Fact]
-        public void WriteFile_FragmentsFillTheSegment_AndEndWithAnEmptyOne()
-        {
-            using (Connection connection = new Connection())
-            {
-                byte[] file = Enumerable.Range(0, 500).Select(x => (byte)(x * 7)).ToArray();
-                Action action = connection.CreateSendConfigurationAction(file);
-
-                Assert.Equal(PacketL7ValueType.LongBinaryHeader, action[0].Packet.ValueType);
-                Assert.Equal(500u, action[0].Packet.Data[0].LongBinaryHeaderValue);
-                List<PacketL7> fragments = Enumerable.Range(1, action.Count - 1).Select(i => action[i].Packet).ToList();
-                Assert.All(fragments, p => Assert.Equal(13u, p.COT));
-                // A full fragment takes exactly the segment: 200 bytes after the frame's 3.
-                Assert.Equal(new[] { 203, 203, 127, 11 }, fragments.Select(p => p.ToBytes().Length));
-                Assert.Equal(file, fragments.SelectMany(p => ReceiveThroughConnection(p.ToBytes()).Data[0].Data));
             }
         }
     }

@@ -35,7 +35,7 @@ namespace EvrivikProtocols.Tests
 			DataReceived(this, EventArgs.Empty);
 		}
 
-		public static byte[] Text(string s) { return Encoding.ASCII.GetBytes(s); }
+		public static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
 
 		/// <summary>A layer 2 frame carrying layer 4 data with a spontaneous layer 7 packet of COA coa.</summary>
 		public static PacketL2 Frame(uint id, uint coa)
@@ -85,7 +85,7 @@ namespace EvrivikProtocols.Tests
 				connection.Connect(new TcpCommSettings { Address = "127.0.0.1", Port = ((IPEndPoint)peer.LocalEndpoint).Port, DoNotUseAuthorization = true });
 				using (Socket line = peer.AcceptSocket())
 				{
-					line.Send(Wire.Text("BOOT v1.2\r\n").Concat(Wire.Frame(0, 7).ToBytes()).Concat(Wire.Text("login: ")).ToArray());
+					line.Send(Wire.Ascii("BOOT v1.2\r\n").Concat(Wire.Frame(0, 7).ToBytes()).Concat(Wire.Ascii("login: ")).ToArray());
 					// "login: " has no CR: it comes out once the line has been quiet for 350 ms.
 					Assert.True(Link.WaitFor(() => { lock (text) return text.Count == 2; }));
 					Assert.Equal(new[] { "BOOT v1.2\r", "login: " }, text);
@@ -108,7 +108,7 @@ namespace EvrivikProtocols.Tests
 				wire.InvalidBytes += (s, b) => { lock (text) text.Add(Encoding.ASCII.GetString(b)); };
 				wire.PacketL2Sent += (s, p) => { lock (sent) sent.Add(p); };
 				wire.PacketL7Received += (s, p) => { lock (packets) packets.Add(p.COA); };
-				wire.Receive(Wire.Text("AT\r\n"), Wire.Frame(0, 5).ToBytes(), Wire.Text("OK\r\n"));
+				wire.Receive(Wire.Ascii("AT\r\n"), Wire.Frame(0, 5).ToBytes(), Wire.Ascii("OK\r\n"));
 
 				Assert.True(Link.WaitFor(() => { lock (packets) return packets.Count == 1; }));
 				Thread.Sleep(300);

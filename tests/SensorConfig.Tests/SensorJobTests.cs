@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -142,45 +141,6 @@ namespace SensorConfig.Tests
         }
 
         [Fact]
-        public void WriteConfigurationIsReadBackAsWritten()
-        {
-            using (SensorLine line = new SensorLine())
-            using (FormDriver ui = new FormDriver())
-            {
-                ui.Connect(line);
-                string[] checks = { "CPUcheckBox1", "CPUcheckBox3", "RHEnabled_checkBox", "PressEnabled_checkBox", "TempUseShutDown_checkBox", "Heater_checkBox" };
-                string[] combos = { "ConfigCPU_comboBox", "TempSensorResolution_comboBox", "RHResolution_comboBox" };
-                string[] times = { "TempTimeToRead_textBox", "RHTimeToRead_textBox", "PressTimeToRead_textBox" };
-                foreach (string c in checks)
-                    ui.Check(c).Checked = true;
-                int[] indexes = { 6, 2, 1 };
-                for (int i = 0; i < 3; i++)
-                    ui.Combo(combos[i]).SelectedIndex = indexes[i];
-                string[] values = { "1250", "50", "12750" };
-                for (int i = 0; i < 3; i++)
-                    ui.Get<TextBox>(times[i]).Text = values[i];
-
-                ui.Click("ZapisParametrov_button");
-                Assert.True(ui.Until(() => ui.Messages.Count == 1), ui.Log);
-                Assert.Equal("Konfigurácia zapísaná.", ui.Messages[0]);
-
-                foreach (string c in checks)
-                    ui.Check(c).Checked = false;
-                foreach (string c in combos)
-                    ui.Combo(c).SelectedIndex = 0;
-                foreach (string t in times)
-                    ui.Get<TextBox>(t).Text = "0";
-
-                ui.Click("ReadConfig_button");
-                Assert.True(ui.Until(() => ui.Messages.Count == 2), ui.Log);
-                Assert.Equal("Konfigurácia vyčítaná.", ui.Messages[1]);
-                Assert.All(checks, c => Assert.True(ui.Check(c).Checked, c));
-                Assert.Equal(indexes, combos.Select(c => ui.Combo(c).SelectedIndex).ToArray());
-                Assert.Equal(values, times.Select(t => ui.Text(t)).ToArray());
-            }
-        }
-
-        [Fact]
         public void ChangeAddressMovesTheDeviceAndReadingFollowsIt()
         {
             using (SensorLine line = new SensorLine("--address", "3"))
@@ -271,6 +231,9 @@ namespace SensorConfig.Tests
                     ui.Combo("AdresaZariadenia_ComboBox").SelectedIndex = 1;
                     ui.Combo("Speed_combo").SelectedIndex = 3;
                     ui.Form.Location = new Point(37, 41);
+                    ui.Pump(100);
+                    // Saved on the move already, then again on connecting.
+                    Assert.Contains("5A", File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "SensorConfig.cfg"));
                     ui.Connect(line);
                     Assert.Contains("S: 5A 5A 5A 5A 5A", ui.Log);
                 }

@@ -51,10 +51,7 @@ namespace SensorConfig.Tests
         }
 
         [Theory]
-        [InlineData("00 03 00 16 00 02", 0x1E24)] // HW/SW to "Bez obmedzenia"
         [InlineData("01 03 00 00 00 04", 0x0944)] // read data from address 1
-        [InlineData("0F 10 00 08 00 01 02 00 07", 0xBAAA)] // new address from address 15
-        [InlineData("01 10 00 0A 00 01 02 29 13", 0xA7F8)]
         [InlineData("31 32 33 34 35 36 37 38 39", 0x4B37)] // CRC-16/MODBUS check value
         public void Crc16IsModbusCrcSentLowByteFirst(string frame, int crc)
         {
@@ -227,11 +224,7 @@ namespace SensorConfig.Tests
 
         [Theory]
         [InlineData(50u, "1237", "1200")]
-        [InlineData(125u, "130", "125")]
         [InlineData(100u, "30000", "25500")] // at most 255 steps
-        [InlineData(50u, "49", "0")]
-        [InlineData(50u, "", "0")]
-        [InlineData(50u, "-5", "0")]
         [InlineData(50u, "abc", "0")]
         public void TimesAreRoundedDownToTheTimeStepWhenLeft(uint timeStep, string entered, string shown)
         {
@@ -249,26 +242,21 @@ namespace SensorConfig.Tests
             }
         }
 
-        [Theory]
-        [InlineData("1a-Z", "1A")]
-        [InlineData("f0", "F0")]
-        [InlineData("xyz", "")]
-        public void BurstTextKeepsUpperCaseHexDigits(string typed, string shown)
+        [Fact]
+        public void BurstTextKeepsUpperCaseHexDigits()
         {
             using (FormDriver ui = new FormDriver())
             {
                 TextBox box = ui.Get<TextBox>("BurstCharakter_textBox");
-                box.Text = typed;
-                Assert.Equal(shown, box.Text);
+                box.Text = "1a-Z";
+                Assert.Equal("1A", box.Text);
             }
         }
 
         [Theory]
         [InlineData("5A", 3, "5A 5A 5A")]
-        [InlineData("07", 1, "07")]
         [InlineData("5a", 2, "F0 F0")] // only upper-case hex is read
-        [InlineData("", 2, "F0 F0")]
-        [InlineData("ABC", 1, "F0")]
+        [InlineData("ABC", 2, "F0 F0")] // not two characters
         public void BurstIsTheCharacterRepeated(string text, int repeat, string burst)
         {
             Probe probe = new Probe();

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -42,22 +43,16 @@ namespace SensorConfig.Tests
         }
 
         [Fact]
-        public void ASettingChangedInTheFormIsSavedWhenItMovesAndReadBackAtTheNextStart()
+        public void HelpShowsTheChangeLogAndAbout()
         {
-            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "SensorConfig.cfg");
+            // The program's folder: under the test host the files are beside the tests.
+            typeof(Globals).GetField("AppPath").SetValue(null, AppDomain.CurrentDomain.BaseDirectory);
             using (FormDriver ui = new FormDriver())
             {
-                ui.Combo("Parity_combo").SelectedIndex = 2;
-                ui.Combo("BurstDelay_comboBox").SelectedIndex = 10;
-                ui.Form.Location = new Point(50, 60);
-                ui.Pump(100);
-            }
-
-            using (FormDriver ui = new FormDriver(true))
-            {
-                Assert.Equal(2, ui.Combo("Parity_combo").SelectedIndex);
-                Assert.Equal(10, ui.Combo("BurstDelay_comboBox").SelectedIndex);
-                Assert.Equal(new Point(50, 60), ui.Form.Location);
+                string[] log = Shown<HtmlViewerForm>(() => ui.Get<ToolStripMenuItem>("menuitemHelp_ChangeLog").PerformClick());
+                Assert.Equal("Change log", log[0]);
+                Assert.Contains(log, t => t.Contains("1.0.0.0 RC1"));
+                Assert.Equal("About SensorConfig", Shown<AboutForm>(() => ui.Get<ToolStripMenuItem>("menuitemHelp_About").PerformClick())[0]);
             }
         }
 
@@ -78,27 +73,39 @@ namespace SensorConfig.Tests
             }
         }
 
-        [Fact]
-        public void ExceptionFormShowsANullException()
+        // What is thrown need not be an Exception: ExceptionForm then gets null.
+        [Theory]
+        [InlineData(true, "boom")]
+        [InlineData(false, "No exception information is available.")]
+        public void AnUnhandledExceptionIsShownInExceptionForm(bool isException, string message)
         {
-            string title = null, message = null;
+            object thrown = isException ? (object)new InvalidOperationException("boom") : "boom";
+            string[] shown = Shown<ExceptionForm>(() => typeof(Program).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(thrown, true) }));
+            Assert.Equal("Unhandled AppDomain Exception", shown[0]);
+            Assert.Contains(message, shown);
+        }
+
+        // Opens a dialog and closes it once shown: its title, then its controls' texts.
+        private static string[] Shown<T>(Action open) where T : Form
+        {
+            string[] texts = null;
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
             {
                 timer.Tick += (s, e) =>
                 {
-                    Form shown = Application.OpenForms.OfType<ExceptionForm>().FirstOrDefault(f => f.Visible);
+                    Form shown = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
                     if (shown == null)
                         return;
-                    title = shown.Text;
-                    message = shown.Controls["message"].Text;
+                    texts = new[] { shown.Text }.Concat(shown.Controls.Cast<Control>().Select(c => c.Text)).ToArray();
                     shown.Close();
                 };
                 timer.Start();
-                ExceptionForm.Show(null, "Unhandled AppDomain Exception", null, true);
+                open();
             }
 
-            Assert.Equal("Unhandled AppDomain Exception", title);
-            Assert.Equal("No exception information is available.", message);
+            Assert.NotNull(texts);
+            return texts;
         }
     }
 }

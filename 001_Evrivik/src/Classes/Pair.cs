@@ -11,8 +11,8 @@ namespace Evrivik.Classes
             Second = second;
         }
 
-        public T1 First { get; set; }
+        public T1 First { get; private set; }
 
-        public T2 Second { get; set; }
+        public T2 Second { get; private set; }
     }
 }

@@ -93,10 +93,5 @@ namespace Evrivik.Classes
             result.modificationStamp = Guid.NewGuid();
             return result;
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 }

@@ -45,11 +45,6 @@ namespace Evrivik.Classes
             }
             return port;
         }
-
-        public override string ToString()
-        {
-            return PortName;
-        }
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Resources;
 
 namespace Evrivik.Classes
@@ -8,108 +7,91 @@ namespace Evrivik.Classes
     /// </summary>
     public class Strings
     {
-        private static ResourceManager resourceMan;
-        private static CultureInfo resourceCulture;
-
-        public static ResourceManager ResourceManager
-        {
-            get
-            {
-                if (resourceMan == null)
-                    resourceMan = new ResourceManager("Evrivik.Classes.Strings", typeof(Strings).Assembly);
-                return resourceMan;
-            }
-        }
-
-        public static CultureInfo Culture
-        {
-            get { return resourceCulture; }
-            set { resourceCulture = value; }
-        }
+        private static readonly ResourceManager resourceManager = new ResourceManager(typeof(Strings));
 
         public static string DateFrom
         {
-            get { return ResourceManager.GetString("DateFrom", resourceCulture); }
+            get { return resourceManager.GetString("DateFrom"); }
         }
 
         public static string Day
         {
-            get { return ResourceManager.GetString("Day", resourceCulture); }
+            get { return resourceManager.GetString("Day"); }
         }
 
         public static string WeekFrom
         {
-            get { return ResourceManager.GetString("WeekFrom", resourceCulture); }
+            get { return resourceManager.GetString("WeekFrom"); }
         }
 
         public static string Month
         {
-            get { return ResourceManager.GetString("Month", resourceCulture); }
+            get { return resourceManager.GetString("Month"); }
         }
 
         public static string Year
         {
-            get { return ResourceManager.GetString("Year", resourceCulture); }
+            get { return resourceManager.GetString("Year"); }
         }
 
         public static string All
         {
-            get { return ResourceManager.GetString("All", resourceCulture); }
+            get { return resourceManager.GetString("All"); }
         }
 
         public static string Last
         {
-            get { return ResourceManager.GetString("Last", resourceCulture); }
+            get { return resourceManager.GetString("Last"); }
         }
 
         public static string AllFiles
         {
-            get { return ResourceManager.GetString("AllFiles", resourceCulture); }
+            get { return resourceManager.GetString("AllFiles"); }
         }
 
         public static string AllFilesExtension
         {
-            get { return ResourceManager.GetString("AllFilesExtension", resourceCulture); }
+            get { return resourceManager.GetString("AllFilesExtension"); }
         }
 
         public static string Disconnected
         {
-            get { return ResourceManager.GetString("Disconnected", resourceCulture); }
+            get { return resourceManager.GetString("Disconnected"); }
         }
 
         public static string ErrorUnknown
         {
-            get { return ResourceManager.GetString("ErrorUnknown", resourceCulture); }
+            get { return resourceManager.GetString("ErrorUnknown"); }
         }
 
         public static string ErrorUnknownActionState
         {
-            get { return ResourceManager.GetString("ErrorUnknownActionState", resourceCulture); }
+            get { return resourceManager.GetString("ErrorUnknownActionState"); }
         }
 
         public static string ErrorTimeout
         {
-            get { return ResourceManager.GetString("ErrorTimeout", resourceCulture); }
+            get { return resourceManager.GetString("ErrorTimeout"); }
         }
 
         public static string ComPortNotExist
         {
-            get { return ResourceManager.GetString("ComPortNotExist", resourceCulture); }
+            get { return resourceManager.GetString("ComPortNotExist"); }
         }
 
         public static string ErrorActivation
         {
-            get { return ResourceManager.GetString("ErrorActivation", resourceCulture); }
+            get { return resourceManager.GetString("ErrorActivation"); }
         }
 
         public static string ErrorInvalidFileSize
         {
-            get { return ResourceManager.GetString("ErrorInvalidFileSize", resourceCulture); }
+            get { return resourceManager.GetString("ErrorInvalidFileSize"); }
         }
 
         public static string ClientFromToServer_Format
         {
-            get { return ResourceManager.GetString("ClientFromToServer_Format", resourceCulture); }
+            get { return resourceManager.GetString("ClientFromToServer_Format"); }
         }
     }
 }

@@ -26,8 +26,8 @@ namespace Evrivik.Config5
     }
 
     /// <summary>
-    /// A parameter's value as its bytes in the record (little endian), read and written as a
-    /// number, a float or NUL-terminated text.
+    /// A parameter's value as its bytes in the record (little endian), read as a number, a float
+    /// or NUL-terminated text.
     /// </summary>
     public class ConfValue
     {
@@ -41,7 +41,7 @@ namespace Evrivik.Config5
         public byte[] Data
         {
             get { return data; }
-            set { data = value ?? new byte[0]; }
+            set { data = value; }
         }
 
         public int DataLength
@@ -58,11 +58,6 @@ namespace Evrivik.Config5
                     result = (result << 8) | data[i];
                 return result;
             }
-            set
-            {
-                for (int i = 0; i < data.Length; i++)
-                    data[i] = (byte)(i < 8 ? value >> (8 * i) : 0);
-            }
         }
 
         /// <summary>
@@ -71,13 +66,11 @@ namespace Evrivik.Config5
         public double FloatValue
         {
             get { return data.Length >= 8 ? BitConverter.ToDouble(data, 0) : BitConverter.ToSingle(data, 0); }
-            set { data = data.Length >= 8 ? BitConverter.GetBytes(value) : BitConverter.GetBytes((float)value); }
         }
 
         public string TextValue
         {
             get { return Utils.NullStringToString(data); }
-            set { data = System.Text.Encoding.Default.GetBytes(value ?? string.Empty); }
         }
     }
 }
