@@ -24,13 +24,16 @@ namespace SensorConfig.Tests
                 Assert.Contains("I: HwVer=3, SwVer=4, Hw=NoTMP, SHT75, NoPRES, 32kHz, (BEEF)", ui.Log);
                 Assert.True(ui.Get<Button>("Disconnect_button").Enabled);
                 Assert.False(ui.Get<Button>("Connect_button").Enabled);
+                Assert.True(ui.Get<Button>("Disconnect2_button").Enabled);
+                Assert.False(ui.Get<Button>("Connect2_button").Enabled);
                 Assert.True(ui.Get<Button>("ReadData_button").Enabled);
                 Assert.True(ui.Get<GroupBox>("RHSensors_groupBox").Enabled);
                 Assert.False(ui.Get<GroupBox>("TempSensors_groupBox").Enabled);
                 Assert.False(ui.Get<GroupBox>("Press_groupBox").Enabled);
 
-                ui.Click("Disconnect_button");
+                ui.Click("Disconnect2_button");
                 Assert.True(ui.Get<Button>("Connect_button").Enabled);
+                Assert.True(ui.Get<Button>("Connect2_button").Enabled);
                 Assert.False(ui.Get<Button>("Disconnect_button").Enabled);
                 Assert.False(ui.Get<Button>("ReadData_button").Enabled);
                 Assert.False(ui.Get<GroupBox>("RHSensors_groupBox").Enabled);

@@ -57,6 +57,24 @@ namespace SensorConfig.Tests
         }
 
         [Theory]
+        [InlineData("de", "de")]
+        [InlineData("xx", "en")]
+        public void LangPicksTheUICultureAndAnUnknownOneFallsBackToEn(string lang, string applied)
+        {
+            CultureInfo before = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                Globals.SetUICulture(lang);
+                Assert.Equal(applied, Thread.CurrentThread.CurrentUICulture.Name);
+                Assert.Equal(applied, Globals.CurrentLanguage);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = before;
+            }
+        }
+
+        [Theory]
         [InlineData("0.05", "de-DE")]
         [InlineData("0,05", "en-US")]
         public void FrameworkReadsEitherDecimalSeparatorInAnyCulture(string text, string culture)
