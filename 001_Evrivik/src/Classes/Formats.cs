@@ -192,9 +192,9 @@ namespace Evrivik.Classes
 						if (form.StartsWith("am/pm"))
 						{
 							if (value.Hour < 12)
-								str.Append(format.Substring(pos, 2));
+								str.Append(String.Format("\"{0}\"", format.Substring(pos, 2)));
 							else
-								str.Append(format.Substring(pos + 3, 2));
+								str.Append(String.Format("\"{0}\"", format.Substring(pos + 3, 2)));
 							pos += 5;
 						}
 						else if (form.StartsWith("a/p"))

@@ -4,7 +4,8 @@ namespace Evrivik.Encryption
     /// Reversible in-place cipher of short blocks such as the 16-byte credentials block of the
     /// layer 4 authorization packet. Each byte is mixed with a key byte, rotated and added to the
     /// previous cipher byte, so a change in an early byte (the block starts with a random nonce)
-    /// changes every byte after it. Decrypt undoes Encrypt.
+    /// changes every byte after it. Decrypt undoes Encrypt. Written from its callers: a real device's
+    /// cipher is not known, so a login works only against stubs/DeviceStub, which uses this class.
     /// </summary>
     public static class Bawit
     {

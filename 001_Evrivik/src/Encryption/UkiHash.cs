@@ -2,7 +2,8 @@ namespace Evrivik.Encryption
 {
     /// <summary>
     /// One-way hash of a password into printable text of a fixed length (letters and digits,
-    /// one byte each in any encoding), so it fits the fixed password field of a packet.
+    /// one byte each in any encoding), so it fits the fixed password field of a packet. Written from its
+    /// callers: a real device's hash is not known, so a login works only against stubs/DeviceStub.
     /// </summary>
     public static class UkiHash
     {
