@@ -129,6 +129,25 @@ namespace SensorConfig.Tests
             }
         }
 
+        [Fact]
+        public void WriteConfigurationWithoutAReplyFailsAndLeavesNoFrameForTheNextSequence()
+        {
+            using (SensorLine line = new SensorLine())
+            using (FormDriver ui = new FormDriver())
+            {
+                ui.Connect(line);
+                line.StopStub();
+                ui.Click("ZapisParametrov_button");
+                Assert.True(ui.Until(() => ui.Messages.Count == 1), ui.Log);
+                Assert.Equal("Nastala chyba pri zápise konfigurácie.", ui.Messages[0]);
+
+                line.StartStub();
+                ui.Click("ReadConfig_button");
+                Assert.True(ui.Until(() => ui.Messages.Count == 2), ui.Log);
+                Assert.Equal("Konfigurácia vyčítaná.", ui.Messages[1]);
+            }
+        }
+
         [Theory]
         // sensors byte, HW/SW byte -> TimeStep, temperature, RH, pressure, log
         [InlineData(0x10, 0x21, 50u, true, true, true, "HwVer=2, SwVer=1, Hw=TMP75, SHT75, MPL115, 32kHz")]

@@ -2037,11 +2037,13 @@ namespace SensorConfig.Source.Base
 						}
 						else
 						{
-							// No reply at all ends the sequence and re-enables the form, leaving
-							// any unsent frames in the queue.
+							// No reply at all ends the sequence as failed and re-enables the form;
+							// the unsent frames are dropped so the next sequence starts clean.
 							this.AddTextF.Invoke("I: " + "Communication TimeOut...");
 
 							// Ziadna Komunikacia
+							this.ZoznamPrikazov.Clear();
+							KoniecPrikazov = true;
 							this.pokracovat = false;
 							this.ConfigBlock_InvokeTest.Invoke(true);
 							this.CommandState = 0;
