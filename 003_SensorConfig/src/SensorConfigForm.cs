@@ -345,10 +345,6 @@ namespace SensorConfig
             this.BurstRepeat_comboBox.SelectedIndex = AppParameters.BurstRepeat - 1;
             this.AdresaZariadenia_ComboBox.SelectedIndex = AppParameters.AdresaZariadenia;
 
-            this.Height = AppParameters.WindowHeight;
-            this.Width = AppParameters.WindowWidth;
-            this.Location = new Point(AppParameters.PositionX, AppParameters.PositionY);
-
             #endregion
 
             // Nastaveni timeoutu RTS
@@ -357,7 +353,14 @@ namespace SensorConfig
             // SetConfigFileParameter subtracts 1 to recover the number.
             for (int i = 0; i < 300; i++)
                 this.RTSTimeout_comboBox.Items.Add(i);
-            this.RTSTimeout_comboBox.SelectedIndex = 0;
+            this.RTSTimeout_comboBox.SelectedIndex = AppParameters.RTSTimeout + 1;
+            this.RTSNormal_radioButton.Checked = AppParameters.RTSType == 1;
+            this.RTSInvert_radioButton.Checked = AppParameters.RTSType == 2;
+
+            // Last: moving the window saves every setting from the form (Form1_Move).
+            this.Height = AppParameters.WindowHeight;
+            this.Width = AppParameters.WindowWidth;
+            this.Location = new Point(AppParameters.PositionX, AppParameters.PositionY);
         }
 
         

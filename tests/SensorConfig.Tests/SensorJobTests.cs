@@ -233,6 +233,8 @@ namespace SensorConfig.Tests
                     ui.Combo("CommTimeOut_combo").SelectedIndex = 8;
                     ui.Combo("AdresaZariadenia_ComboBox").SelectedIndex = 1;
                     ui.Combo("Speed_combo").SelectedIndex = 3;
+                    ui.Get<RadioButton>("RTSInvert_radioButton").Checked = true;
+                    ui.Combo("RTSTimeout_comboBox").SelectedIndex = 21; // 20 ms
                     ui.Form.Location = new Point(37, 41);
                     ui.Pump(100);
                     // Saved on the move already, then again on connecting.
@@ -251,6 +253,8 @@ namespace SensorConfig.Tests
                     Assert.Equal(8, ui.Combo("CommTimeOut_combo").SelectedIndex);
                     Assert.Equal(1, ui.Combo("AdresaZariadenia_ComboBox").SelectedIndex);
                     Assert.Equal(3, ui.Combo("Speed_combo").SelectedIndex);
+                    Assert.True(ui.Get<RadioButton>("RTSInvert_radioButton").Checked);
+                    Assert.Equal(21, ui.Combo("RTSTimeout_comboBox").SelectedIndex);
                     Assert.Equal(line.Port, ui.Combo("CommPort_combo").Text);
                     Assert.Equal(new Point(37, 41), ui.Form.Location);
                 }

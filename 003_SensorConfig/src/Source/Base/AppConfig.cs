@@ -32,7 +32,7 @@ namespace SensorConfig.Source.Base
         public string BurstCharakter = "";  //46   reprezentuje pocet charakterov uvnutri burst pauzy
         public string BurstDelay = "";      //47    reprezentuje PauzuBURST resp. cas medzi opakovaniami charakteru pri usporenom odosielani
         public int RTSType;
-        public int RTSTimeout;
+        public int RTSTimeout = -1; // "System Defined"
         public int TimeoutPrePrijemDalsiehoZnaku = 100;//5
 
         /// <summary>

@@ -131,6 +131,14 @@ namespace SensorConfig.Source.Base
                         SW.WriteLine("# Selected sensor address #");
                         SW.WriteLine("###########################");
                         SW.WriteLine(appConfig.AdresaZariadenia);
+                        SW.WriteLine("############");
+                        SW.WriteLine("# RTS type #");
+                        SW.WriteLine("############");
+                        SW.WriteLine(appConfig.RTSType);
+                        SW.WriteLine("###############");
+                        SW.WriteLine("# RTS timeout #");
+                        SW.WriteLine("###############");
+                        SW.WriteLine(appConfig.RTSTimeout);
                     }
                     finally
                     {
@@ -261,6 +269,18 @@ namespace SensorConfig.Source.Base
                                     sLine = SR.ReadLine();
                                 } while (sLine.Length > 1 && sLine[0] == '#');
                                 appConfig.AdresaZariadenia = int.Parse(sLine);
+
+                                do
+                                {
+                                    sLine = SR.ReadLine();
+                                } while (sLine.Length > 1 && sLine[0] == '#');
+                                appConfig.RTSType = int.Parse(sLine);
+
+                                do
+                                {
+                                    sLine = SR.ReadLine();
+                                } while (sLine.Length > 1 && sLine[0] == '#');
+                                appConfig.RTSTimeout = int.Parse(sLine);
                             }
                             catch (Exception)
                             { }
