@@ -464,6 +464,8 @@ namespace SensorConfig
             foreach (ManagementObject ManObj in ManObjReturn)
             {
                 string pEntity = (string)ManObj.GetPropertyValue("Name");
+                if (pEntity == null)
+                    continue; // a device with no name names no port
 
                 // now try to locate our 'com' port in question
                 for (int j = 0; j < ports.Length; j++)
