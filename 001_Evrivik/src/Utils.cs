@@ -94,7 +94,7 @@ namespace Evrivik
 		/// </summary>
 		public static object ToUnsigned(object Value)
 		{
-			switch (Type.GetTypeCode(Value.GetType()))
+			switch (Type.GetTypeCode(Value == null ? null : Value.GetType()))
 			{
 				case TypeCode.SByte:
 					return (byte)(sbyte)Value;
@@ -191,7 +191,7 @@ namespace Evrivik
 		#region string
 		public static string ReplaceMetaChars(string input)
 		{
-			return Regex.Replace(input, @"(\\)(\d{3}|[^\d])?", new MatchEvaluator(ReplaceMetaCharsMatch));
+			return Regex.Replace(input, @"(\\)(\d{3}|0|[^\d])?", new MatchEvaluator(ReplaceMetaCharsMatch));
 		}
 
 		private static string ReplaceMetaCharsMatch(Match m)
@@ -425,7 +425,7 @@ namespace Evrivik
 
 					case 's':
 						{
-							temp = value.ToString();
+							temp = Convert.ToString(value);
 							if (iprecision >= 0)
 								temp = temp.Substring(0, Math.Min(iprecision, temp.Length));
 							if (ilength != int.MinValue)
@@ -1666,11 +1666,11 @@ namespace Evrivik
 			{
 				using (Pen p = new Pen(Color.Black, 1))
 				{
-					g.DrawRectangle(new Pen(Color.Black, 1), 0, 0, result.Width - 1, result.Height - 1);
+					g.DrawRectangle(p, 0, 0, result.Width - 1, result.Height - 1);
 				}
 				using (SolidBrush b = new SolidBrush(color))
 				{
-					g.FillRectangle(new SolidBrush(color), 1, 1, result.Width - 2, result.Height - 2);
+					g.FillRectangle(b, 1, 1, result.Width - 2, result.Height - 2);
 				}
 			}
 			return result;

@@ -141,9 +141,9 @@ namespace Evrivik.Classes
 					{
 						int count = GetCount(format, ref pos);
 						str.Append(String.Format("\"{0}\"", value.ToShortDateString()));
-						// The long time is added only when hour, minute and second are all
-						// nonzero. Midnight and times such as 10:00:30 show the date alone.
-						if ((value.Hour != 0) && (value.Minute != 0) && (value.Second != 0))
+						// The long time is added unless the time is exactly midnight, which shows
+						// the date alone.
+						if ((value.Hour != 0) || (value.Minute != 0) || (value.Second != 0))
 							str.Append(String.Format("\" {0}\"", value.ToLongTimeString()));
 					} break;
 
@@ -247,7 +247,8 @@ namespace Evrivik.Classes
 				}
 			}
 
-			return value.ToString(str.ToString());
+			// A single letter would be read as a .NET standard format; '%' marks it custom.
+			return value.ToString(str.Length == 1 ? "%" + str : str.ToString());
 		}
 		#endregion
 
@@ -377,7 +378,7 @@ namespace Evrivik.Classes
 				if (format[i] == '%')
 				{
 					// "%%" writes one percent sign.
-					if (i > 0 && format[i - 1] == '%')
+					if (format_active && format_arg == 0)
 					{
 						str.Append('%');
 						format_active = false;
@@ -678,10 +679,12 @@ namespace Evrivik.Classes
 			{
 				arr[i] = arr[i].Trim();
 				// Entries starting with ':' are keywords and lose the ':'. The last entry without
-				// ':' becomes the display format and is swapped to index 0.
+				// ':' becomes the display format and is swapped to index 0; an empty one only when
+				// no other is found.
 				if (arr[i].Length == 0 || arr[i][0] != ':')
 				{
-					pos = i;
+					if (arr[i].Length > 0 || pos < 0)
+						pos = i;
 					continue;
 				}
 

@@ -73,8 +73,10 @@ namespace Evrivik.Classes
 
                 }
 
-                // Add any remaining trailing text
-                if (key.Length > 0 && !IsInKeyName)
+                // Add any remaining trailing text, with the brace of a key left open
+                if (IsInKeyName)
+                    key.Insert(0, KEY_START);
+                if (key.Length > 0)
                 {
                     TextFormattingItem item = new TextFormattingItem(key.ToString(), false);
                     textFormatting.mItems.Add(item);
