@@ -99,6 +99,8 @@ namespace Evrivik.Tests
         [Theory]
         [InlineData("ip", "10.0.0.1", "3232235796", "192.168.1.20")]
         [InlineData("mac", "00-00-00-00-00-00", "001a2b-3c4d5e", "00-1A-2B-3C-4D-5E")]
+        [InlineData("ip", null, "10.0.0.1", "10.0.0.1")]
+        [InlineData("mac", null, "001a2b3c4d5e", "00-1A-2B-3C-4D-5E")]
         public void AddressControlsNormalizeTheEditedAddress(string kind, string start, string typed, string stored)
         {
             DataGridViewColumn column = new DataGridViewColumn(kind == "ip" ? (DataGridViewCell)new AddressCell<IPv4Control>() : new AddressCell<MacControl>());
@@ -119,6 +121,9 @@ namespace Evrivik.Tests
             grid.Rows.Add((object)-5);
             Bitmap bar = Assert.IsType<Bitmap>(grid[0, 0].FormattedValue);
             Assert.Equal(new Size(100, grid.Rows[0].Height - 1), bar.Size);
+            // Formatting again releases the earlier bitmap.
+            Assert.NotSame(bar, grid[0, 0].FormattedValue);
+            Assert.Throws<ArgumentException>(() => bar.Width);
             Assert.Equal(new Size(1, 1), ((Image)grid[0, 1].FormattedValue).Size);
 
             // PBS_VERTICAL in the window style.

@@ -189,13 +189,17 @@ namespace Evrivik.Controls
 
         void IDisposable.Dispose()
         {
-            bitEditor.Deactivate -= BitEditor_Deactivate;
-            bitEditor.Dispose();
+            Dispose();
         }
 
         #region Component Designer generated code
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                bitEditor.Deactivate -= BitEditor_Deactivate;
+                bitEditor.Dispose();
+            }
             if (disposing && components != null)
             {
                 components.Dispose();

@@ -20,7 +20,7 @@ namespace Evrivik.Controls
             {
                 // Ensure that the cell used for the template is a BitEditorCell.
                 if (value != null &&
-                    !value.GetType().IsAssignableFrom(typeof(BitEditorCell)))
+                    !typeof(BitEditorCell).IsAssignableFrom(value.GetType()))
                 {
                     throw new InvalidCastException("Must be a BitEditorCell");
                 }

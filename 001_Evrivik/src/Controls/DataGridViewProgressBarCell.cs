@@ -12,6 +12,7 @@ namespace Evrivik.Controls
     public class DataGridViewProgressBarCell : DataGridViewImageCell
     {
         protected ProgressBar progressBar = new ProgressBar();
+        private Bitmap bitmap;
 
         /// <summary>
         /// Shared 1x1 image returned for negative or unconvertible values, so those cells show no
@@ -55,9 +56,12 @@ namespace Evrivik.Controls
                 return emptyImage;
             }
 
-            // A new bitmap is made on every call, 1 pixel smaller than the cell. Example: a 101 by
-            // 23 cell gives a 100x22 bitmap with a 92x14 bar at (4,4).
-            Bitmap bitmap = new Bitmap(OwningColumn.Width - 1, OwningRow.Height - 1);
+            // A new bitmap is made on every call, 1 pixel smaller than the cell, and the previous
+            // one is released. Example: a 101 by 23 cell gives a 100x22 bitmap with a 92x14 bar
+            // at (4,4).
+            if (bitmap != null)
+                bitmap.Dispose();
+            bitmap = new Bitmap(OwningColumn.Width - 1, OwningRow.Height - 1);
             progressBar.Height = bitmap.Height - 8;
             progressBar.Width = bitmap.Width - 8;
             // Values above 100 are clamped to 100.

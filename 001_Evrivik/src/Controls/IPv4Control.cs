@@ -7,7 +7,7 @@ namespace Evrivik.Controls
 {
     /// <summary>
     /// Grid editing control for an IPv4 address. On commit the text is parsed and the normalized
-    /// address is written to the first selected cell.
+    /// address is written to the cell being edited.
     /// </summary>
     public class IPv4Control : IPTextBox, IDataGridViewEditingControl
     {
@@ -32,10 +32,10 @@ namespace Evrivik.Controls
         {
             get
             {
-                // Each read reloads the text box from the first selected cell, so typed text that
-                // was not committed is replaced. A cell must be selected and its value must not be
-                // null. The setter ignores what it is given.
-                this.textbox.Text = this.dataGridView.SelectedCells[0].Value.ToString();
+                // Each read reloads the text box from the cell being edited, so typed text that
+                // was not committed is replaced; a null value gives empty text. The setter ignores
+                // what it is given.
+                this.textbox.Text = Convert.ToString(this.dataGridView.CurrentCell.Value);
                 return this.textbox.Text;
             }
             set
@@ -99,7 +99,7 @@ namespace Evrivik.Controls
                 if ((context & DataGridViewDataErrorContexts.Commit) != 0)
                 {
                     IPAddress address = IPAddress.Parse(this.textbox.Text);
-                    this.dataGridView.SelectedCells[0].Value = address.ToString();
+                    this.dataGridView.CurrentCell.Value = address.ToString();
                     return address.ToString();
                 }
             }

@@ -32,11 +32,13 @@ namespace Evrivik.Controls
             // IconEditorColumn.
             control.Editor.ImageList = (DataGridView.Columns[ColumnIndex] as IconEditorColumn).ImageList;
             int value;
-            // A null or non-numeric cell value leaves the control's earlier value in place.
+            // A null or non-numeric cell value gives -1 (no icon), so no earlier cell's value stays.
             if (Value != null && int.TryParse(Value.ToString(), out value))
             {
                 control.Value = value;
             }
+            else
+                control.Value = -1;
         }
 
         public override Type EditType

@@ -201,19 +201,24 @@ namespace Evrivik.Controls
         #region IDisposable Members
 
         /// <summary>
-        /// Reached only through an IDisposable reference. It unhooks the Deactivate handler before
-        /// disposing the popup form.
+        /// Reached only through an IDisposable reference. It disposes the control like
+        /// Control.Dispose, whose Dispose(bool) unhooks the Deactivate handler and disposes the
+        /// popup form.
         /// </summary>
         void IDisposable.Dispose()
         {
-            editor.Deactivate -= new EventHandler(Editor_Deactivate);
-            editor.Dispose();
+            Dispose();
         }
 
         #endregion
         
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                editor.Deactivate -= new EventHandler(Editor_Deactivate);
+                editor.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

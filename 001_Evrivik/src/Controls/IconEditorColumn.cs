@@ -25,7 +25,7 @@ namespace Evrivik.Controls
             {
                 // Null passes through. Any other template is checked against IconEditorCell and
                 // rejected with InvalidCastException.
-                if (value != null && !value.GetType().IsAssignableFrom(typeof(IconEditorCell)))
+                if (value != null && !typeof(IconEditorCell).IsAssignableFrom(value.GetType()))
                 {
                     throw new InvalidCastException("Must be a IconEditorCell");
                 }

@@ -32,10 +32,10 @@ namespace Evrivik.Controls
         {
             get
             {
-                // Each read reloads the text box from the first selected cell, so typed text that
-                // was not committed is replaced. A cell must be selected and its value must not be
-                // null. The setter ignores what it is given.
-                this.textbox.Text = this.dataGridView.SelectedCells[0].Value.ToString();
+                // Each read reloads the text box from the cell being edited, so typed text that
+                // was not committed is replaced; a null value gives empty text. The setter ignores
+                // what it is given.
+                this.textbox.Text = Convert.ToString(this.dataGridView.CurrentCell.Value);
                 return this.textbox.Text;
             }
             set
@@ -114,7 +114,7 @@ namespace Evrivik.Controls
                     }
                     // BitConverter.ToString joins upper-case pairs with hyphens. For example,
                     // "001a2b3c4d5e" becomes "00-1A-2B-3C-4D-5E".
-                    this.dataGridView.SelectedCells[0].Value = BitConverter.ToString(macBytes);
+                    this.dataGridView.CurrentCell.Value = BitConverter.ToString(macBytes);
                     return BitConverter.ToString(macBytes);
                 }
             }
