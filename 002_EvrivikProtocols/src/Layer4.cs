@@ -381,9 +381,8 @@ namespace Evrivik.Protocols
 									BinaryBuffer buffer = new BinaryBuffer(p.Data);
 									CurrentMaxReceivedPacketsCount = buffer.GetByte(0);
 									CurrentMaxTimeout = buffer.GetUInt32(1);
-									// Returns before the id and ACK bookkeeping below, so a
-									// settings packet never advances lastReceivedId.
-									break;
+									// The settings packet carries an id of its own, so it goes
+									// through the id and ACK bookkeeping below like data.
 								}
 								// Data
 								else if (p.DataLength > 0 && parentLayer != null)
@@ -491,7 +490,9 @@ namespace Evrivik.Protocols
 				// sending ACKs packets
                 if (AckPackets.Count > 0)
                 {
-					pair = AckPackets.Dequeue() as PacketL4Pair;
+					// Reinitialize may clear the queue from another thread after the count check.
+					lock (AckPackets.SyncRoot)
+						pair = (AckPackets.Count > 0) ? AckPackets.Dequeue() as PacketL4Pair : null;
                     if ((pair != null) && (pair.First != null) && (ChildLayer != null))
                     {
                         pair.First.TimeStamp = DateTime.Now;
@@ -616,92 +617,100 @@ namespace Evrivik.Protocols
 		/// <returns><code>true</code> on success, <code>false</code> on error.</returns>
 		protected bool RemoveSentPacketsOnACK(uint id)
 		{
-			// Sent packets id bounds. If lower-bound value is greater than upper-bound value,
-			// then Id number was leapfrogged.
-			if (SentPackets.Count > 0)
+			// Reinitialize and RemovePackets may clear the queue from another thread.
+			lock (SentPackets.SyncRoot)
 			{
-				uint firstId = ((PacketL4Pair)SentPackets.Peek()).First.Id;
-				// The window holds consecutive ids starting at the oldest unacknowledged packet,
-				// so the last id is first plus count minus one, modulo 256. Example: first 254
-				// with 4 queued gives last 1, and the range wraps past 255.
-				uint lastId = CountId(firstId, (uint)(SentPackets.Count - 1));
-				if (firstId <= lastId)
+				// Sent packets id bounds. If lower-bound value is greater than upper-bound value,
+				// then Id number was leapfrogged.
+				if (SentPackets.Count > 0)
 				{
-					if (!((id <= lastId) && (id >= firstId)))
-						return false;
+					uint firstId = ((PacketL4Pair)SentPackets.Peek()).First.Id;
+					// The window holds consecutive ids starting at the oldest unacknowledged packet,
+					// so the last id is first plus count minus one, modulo 256. Example: first 254
+					// with 4 queued gives last 1, and the range wraps past 255.
+					uint lastId = CountId(firstId, (uint)(SentPackets.Count - 1));
+					if (firstId <= lastId)
+					{
+						if (!((id <= lastId) && (id >= firstId)))
+							return false;
+					}
+					else
+					{
+						// Wrapped range: an id is inside when it is at or below the last id or at or
+						// above the first, e.g. 255 or 0 for the range 254..1.
+						if (!((id <= lastId) || (id >= firstId)))
+							return false;
+					}
 				}
 				else
+					return true;
+
+				// Dequeues up to and including the acknowledged id, so one ACK confirms every earlier
+				// packet in the window; sentCount falls with each removal and opens the send window
+				// again.
+				while (SentPackets.Count > 0 && sentCount > 0)
 				{
-					// Wrapped range: an id is inside when it is at or below the last id or at or
-					// above the first, e.g. 255 or 0 for the range 254..1.
-					if (!((id <= lastId) || (id >= firstId)))
-						return false;
+					// Remove all sent packets (including given by last sent id). The packets are 
+					// removed in queue. Then they are from the lowest sent id to the upper sent id.
+					PacketL4 SentP = (SentPackets.Dequeue() as PacketL4Pair).First;
+					if (SentP.Control == PacketL4.CTR_Data)
+						OnIdAck(SentP.Id);
+					sentCount--;
+
+					if (SentP.Id == id)
+						break;
 				}
-			}
-			else
 				return true;
-
-			// Dequeues up to and including the acknowledged id, so one ACK confirms every earlier
-			// packet in the window; sentCount falls with each removal and opens the send window
-			// again.
-			while (SentPackets.Count > 0 && sentCount > 0)
-			{
-				// Remove all sent packets (including given by last sent id). The packets are 
-				// removed in queue. Then they are from the lowest sent id to the upper sent id.
-				PacketL4 SentP = (SentPackets.Dequeue() as PacketL4Pair).First;
-				if (SentP.Control == PacketL4.CTR_Data)
-					OnIdAck(SentP.Id);
-				sentCount--;
-
-				if (SentP.Id == id)
-					break;
 			}
-			return true;
 		}
 		/// <returns><code>true</code> on success, <code>false</code> on error.</returns>
 		protected bool RemoveSentPacketsOnNACK(uint id)
 		{
-			// A NACK carries the last id the peer received in order, so everything up to it is
-			// confirmed and the next id is the first to resend; that next id must lie inside the
-			// window.
-			id = GetNextId(id);
-
-			// Sent packets id bounds. If lower-bound value is greater than upper-bound value,
-			// then Id number was leapfrogged.
-			if (SentPackets.Count > 0)
+			// Reinitialize and RemovePackets may clear the queue from another thread.
+			lock (SentPackets.SyncRoot)
 			{
-				uint firstId = ((PacketL4Pair)SentPackets.Peek()).First.Id;
-				uint lastId = CountId(firstId, (uint)(SentPackets.Count - 1));
-				if (firstId <= lastId)
+				// A NACK carries the last id the peer received in order, so everything up to it is
+				// confirmed and the next id is the first to resend; that next id must lie inside the
+				// window.
+				id = GetNextId(id);
+
+				// Sent packets id bounds. If lower-bound value is greater than upper-bound value,
+				// then Id number was leapfrogged.
+				if (SentPackets.Count > 0)
 				{
-					if (!((id <= lastId) && (id >= firstId)))
-						return false;
+					uint firstId = ((PacketL4Pair)SentPackets.Peek()).First.Id;
+					uint lastId = CountId(firstId, (uint)(SentPackets.Count - 1));
+					if (firstId <= lastId)
+					{
+						if (!((id <= lastId) && (id >= firstId)))
+							return false;
+					}
+					else
+					{
+						if (!((id <= lastId) || (id >= firstId)))
+							return false;
+					}
 				}
 				else
+					return true;
+
+				// Stops before the packet with the next id, leaving it and the later ones in
+				// SentPackets for the caller to requeue.
+				while (SentPackets.Count > 0 && sentCount > 0)
 				{
-					if (!((id <= lastId) || (id >= firstId)))
-						return false;
+					PacketL4 SentP = (SentPackets.Peek() as PacketL4Pair).First;
+					// Remove sent packets in queue. The packets are removed with the lowest id which
+					// is followed by bigger.
+					if (SentP.Id == id)
+						break;
+
+					SentPackets.Dequeue();
+					if (SentP.Control == PacketL4.CTR_Data)
+						OnIdAck(SentP.Id);
+					sentCount--;
 				}
-			}
-			else
 				return true;
-
-			// Stops before the packet with the next id, leaving it and the later ones in
-			// SentPackets for the caller to requeue.
-			while (SentPackets.Count > 0 && sentCount > 0)
-			{
-				PacketL4 SentP = (SentPackets.Peek() as PacketL4Pair).First;
-				// Remove sent packets in queue. The packets are removed with the lowest id which
-				// is followed by bigger.
-				if (SentP.Id == id)
-					break;
-
-				SentPackets.Dequeue();
-				if (SentP.Control == PacketL4.CTR_Data)
-					OnIdAck(SentP.Id);
-				sentCount--;
 			}
-			return true;
 		}
 
 		#region properties of ILayer interface
@@ -760,25 +769,28 @@ namespace Evrivik.Protocols
 			if (count < 0)
 				return;
 
-			// This local starts at offset and is compared with count, so it tracks a position in
-			// the array rather than the layer's window count.
+			// This local starts at offset and is compared with offset + count, so it tracks a
+			// position in the array rather than the layer's window count.
 			int sentCount = offset;
 
-			while (sentCount < count)
+			// Ids are taken and packets queued under _syncId, so packets split from one call keep
+			// consecutive ids in queue order even when other threads send at the same time.
+			lock (_syncId)
 			{
-				int portionsize = Math.Min(count - sentCount, MaxDataSegmentLength);
+				while (sentCount < offset + count)
+				{
+					int portionsize = Math.Min(offset + count - sentCount, MaxDataSegmentLength);
 
-				// Create packet
-				PacketL4 p = new PacketL4();
-				byte[] currentdata = new byte[portionsize];
-				Array.Copy(data, sentCount, currentdata, 0, portionsize);
-				p.Control = PacketL4.CTR_Data;
-				// Ids are taken under _syncId, so packets split from one call keep consecutive ids
-				// even when other threads send at the same time.
-				p.Id = IncCurrentId();
-				p.Data = currentdata;
-				DataPackets.Enqueue(new PacketL4Pair(p, settings));
-				sentCount += portionsize;
+					// Create packet
+					PacketL4 p = new PacketL4();
+					byte[] currentdata = new byte[portionsize];
+					Array.Copy(data, sentCount, currentdata, 0, portionsize);
+					p.Control = PacketL4.CTR_Data;
+					p.Id = IncCurrentId();
+					p.Data = currentdata;
+					DataPackets.Enqueue(new PacketL4Pair(p, settings));
+					sentCount += portionsize;
+				}
 			}
 		}
 		public void Reinitialize(bool value, PacketSettings settings)

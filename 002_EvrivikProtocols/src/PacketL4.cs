@@ -278,7 +278,7 @@ namespace Evrivik.Protocols
                 string password = null;
                 int right = 0;
                 uint functions = 0;
-                if (control == CTR_Data)
+                if ((control == CTR_Data) || (control == CTR_Setup))
                 {
                     if (reader.BaseStream.CanSeek)
                     {

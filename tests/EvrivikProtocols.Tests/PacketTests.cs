@@ -270,6 +270,45 @@ namespace EvrivikProtocols.Tests
         }
 
         [Fact]
+        public void PeerSettingsPacket_TakesItsId_SoTheDataAfterItGoesUpAndIsAcknowledged()
+        {
+            // The peer's layer 4 after its reinitialisation with a window of two: the settings
+            // packet (window 2, timeout 5000 ms) with id 0, then data with ids 1 and 2.
+            PacketL2 setup = new PacketL2();
+            setup.Data = new PacketL4 { Control = PacketL4.CTR_Setup, Id = 0, Data = new byte[] { 2, 0x88, 0x13, 0, 0 } }.ToBytes();
+
+            using (DeviceConnection connection = new DeviceConnection())
+            {
+                List<uint> received = new List<uint>();
+                List<PacketL4> sent = new List<PacketL4>();
+                connection.PacketL7Received += (s, p) => { lock (received) received.Add(p.COA); };
+                connection.PacketL4Sent += (s, p) => { lock (sent) sent.Add(p); };
+                connection.Receive(new FakeDevice(setup.ToBytes(), L2Frame(1, Spontaneous(1)).ToBytes(), L2Frame(2, Spontaneous(2)).ToBytes()));
+
+                Assert.True(Link.WaitFor(() => { lock (received) lock (sent) return received.Count == 2 && sent.Count > 0; }));
+                Assert.Equal(new uint[] { 1, 2 }, received);
+                // One acknowledgement for the window of two: the settings packet and data 1.
+                lock (sent)
+                    Assert.Equal("2:1:0", string.Join(",", sent.Select(p => p.Control + ":" + p.Id + ":" + p.Type)));
+            }
+        }
+
+        [Fact]
+        public void Layer4_SendsTheGivenRangeOfTheArray()
+        {
+            using (Connection child = new Connection())
+            using (Layer4 layer4 = new Layer4(child, null))
+            {
+                List<PacketL4> sent = new List<PacketL4>();
+                layer4.PacketSent += (s, p) => { lock (sent) sent.Add(p); };
+                layer4.SendBytes(new byte[] { 1, 2, 3, 4, 5, 6 }, 2, 3, null);
+
+                Assert.True(Link.WaitFor(() => { lock (sent) return sent.Count > 0; }));
+                Assert.Equal(new byte[] { 3, 4, 5 }, sent[0].Data);
+            }
+        }
+
+        [Fact]
         public void TelitModem_FramesCarryTheModuleAddressAndRssi_BothWays()
         {
             RFiTelitCommSettings settings = new RFiTelitCommSettings();
