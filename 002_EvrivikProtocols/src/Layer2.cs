@@ -56,6 +56,7 @@ namespace Evrivik.Protocols
         int parserTelitAddress;
         int parserTelitAddressLength;
         bool parserTelitRSSIExpected;
+        PacketSettings parserTelitSettings;
 
         int lastTelitPacketTicks;
         PacketL2 lastTelitPacket;
@@ -195,10 +196,9 @@ namespace Evrivik.Protocols
                 // PacketNeedAck.
                 if (this.PacketNeedAck == null)
                 {
-                    if (this.SendPackets.Count > 0)
-                        e = (PacketL2Pair)this.SendPackets.Dequeue();
-                    else
-                        e = null;
+                    // Reinitialize may clear the queues from another thread after a count check.
+                    lock (this.SendPackets.SyncRoot)
+                        e = (this.SendPackets.Count > 0) ? (PacketL2Pair)this.SendPackets.Dequeue() : null;
 
                     if (e != null && e.First != null && this.ChildLayer != null)
                     {
@@ -256,10 +256,8 @@ namespace Evrivik.Protocols
                 }
 
                 // ReceivedData.
-                if (this.ReceivedData.Count > 0)
-                    e = this.ReceivedData.Dequeue() as PacketL2Pair;
-                else
-                    e = null;
+                lock (this.ReceivedData.SyncRoot)
+                    e = (this.ReceivedData.Count > 0) ? this.ReceivedData.Dequeue() as PacketL2Pair : null;
 
                 if (e != null && e.First != null)
                 {
@@ -592,6 +590,7 @@ namespace Evrivik.Protocols
                         { // Wrong CTR.
                             parserStream.SetLength(0);
                             parserStream.Position = 0;
+                            this.parserCTRexpected = false;
                         }
                         else
                         {
@@ -681,9 +680,16 @@ namespace Evrivik.Protocols
 
                                             ReceivedData.Enqueue(new PacketL2Pair(packet, es));
                                         }
+                                        else
+                                            parserTelitSettings = es;
                                     }
                                     else
+                                    {
                                         OnPacketIntercepted(packet);
+                                        // Nothing is delivered when its RSSI byte comes.
+                                        if (parserTelitPacket != null)
+                                            parserTelitPacket.Packet = null;
+                                    }
                                 }
                                 else if (!this.parserTelitRSSIExpected)
                                 {
@@ -711,17 +717,20 @@ namespace Evrivik.Protocols
                         // RSSI is a signed byte: 0xC4 becomes -60.
                         this.parserTelitPacket.RSSI = (int)(sbyte)c;
 
-                        // NOTE: Nastavime pre ucely fwLaunching.DeviceSearchListForm.
-                        if (parserTelitPacket.Packet.IsLayer2Header && parserTelitPacket.Packet.Layer2Protocol == 4 && parserTelitPacket.Packet.DataLength >= 5)
-                            parserTelitPacket.Packet.Data[4] = c;
-
-                        OnTelitPacketReceived(parserTelitPacket);
-                        OnPacketReceived(parserTelitPacket.Packet);
-                        // This path raises events without the intercept check and queues using the
-                        // caller's settings instead of settings built from the headers.
-                        if (parserTelitPacket.Packet.ComputedCRC16 == parserTelitPacket.Packet.ReceivedCRC16)
+                        // A frame that did not parse, or was intercepted, has no packet here.
+                        if (parserTelitPacket.Packet != null)
                         {
-                            ReceivedData.Enqueue(new PacketL2Pair(parserTelitPacket.Packet, settings));
+                            // NOTE: Nastavime pre ucely fwLaunching.DeviceSearchListForm.
+                            if (parserTelitPacket.Packet.IsLayer2Header && parserTelitPacket.Packet.Layer2Protocol == 4 && parserTelitPacket.Packet.DataLength >= 5)
+                                parserTelitPacket.Packet.Data[4] = c;
+
+                            OnTelitPacketReceived(parserTelitPacket);
+                            OnPacketReceived(parserTelitPacket.Packet);
+                            // Queued with the settings built from the frame's headers.
+                            if (parserTelitPacket.Packet.ComputedCRC16 == parserTelitPacket.Packet.ReceivedCRC16)
+                            {
+                                ReceivedData.Enqueue(new PacketL2Pair(parserTelitPacket.Packet, parserTelitSettings));
+                            }
                         }
 
                         this.parserTelitPacket = null;

@@ -119,6 +119,43 @@ namespace EvrivikProtocols.Tests
 		}
 
 		[Fact]
+		public void Telit_WithRssi_OnlyAFrameAddressedHereGoesUp_AndIsAnsweredToItsSender()
+		{
+			RFiTelitCommSettings settings = new RFiTelitCommSettings { PhysicalAddress = 0x10, LogicalAddress = 0x11, DestinationPhysicalAddress = 0x200, DestinationLogicalAddress = 0x201 };
+			using (Wire wire = new Wire(settings))
+			{
+				List<uint> packets = new List<uint>();
+				List<PacketL2> intercepted = new List<PacketL2>();
+				List<TelitPacket> sent = new List<TelitPacket>();
+				wire.PacketL7Received += (s, p) => { lock (packets) packets.Add(p.COA); };
+				wire.PacketL2Intercepted += (s, p) => { lock (intercepted) intercepted.Add(p); };
+				wire.TelitPacketSent += (s, p) => { lock (sent) sent.Add(p); };
+				// A frame no header type of which is known (control 0x80), then one for node 0x99,
+				// then one for this node from 0x300: each followed by its RSSI byte.
+				byte[] unknown = { 0x03, 0x00, (byte)'=', PacketL2.Sync, 0x80, 0, 0x12, 0x34, 0xC4 };
+				TelitPacket foreign = new TelitPacket { Address = 0x200, Packet = Wire.Frame(0, 6) };
+				TelitPacket here = new TelitPacket { Address = 0x300, Packet = Wire.Frame(0, 7) };
+				foreach (PacketL2 f in new[] { foreign.Packet, here.Packet })
+				{
+					f.Layer2HeaderType = PacketL2.CTR_L2_LongUNI;
+					f.Layer3HeaderType = PacketL2.CTR_L3_LongSSP;
+					f.DestinationLogicalAddress = 0x11;
+				}
+				foreign.Packet.DestinationPhysicalAddress = 0x99;
+				here.Packet.DestinationPhysicalAddress = 0x10;
+				here.Packet.SourcePhysicalAddress = 0x300;
+				here.Packet.SourceLogicalAddress = 0x301;
+				wire.Receive(unknown, foreign.ToBytes(), new byte[] { 0xC4 }, here.ToBytes(), new byte[] { 0xC4 });
+
+				Assert.True(Link.WaitFor(() => { lock (sent) return sent.Count > 0; }));
+				Assert.Equal(new uint[] { 7 }, packets);
+				Assert.Single(intercepted);
+				// The layer 4 acknowledgement goes back to the frame's sender, not the set destination.
+				Assert.Equal("768 769", sent[0].Address + " " + sent[0].Packet.DestinationLogicalAddress);
+			}
+		}
+
+		[Fact]
 		public void Telit_SearchResponse_CarriesTheRssiInItsData_AndPreamblesFollowTheTimeout()
 		{
 			RFiTelitCommSettings settings = new RFiTelitCommSettings { PhysicalAddress = 0x10, LogicalAddress = 0x11, DestinationPhysicalAddress = 0x200, DestinationLogicalAddress = 0x201 };
