@@ -656,7 +656,7 @@ namespace Evrivik.Protocols
 					}
 					++receivedAckCount;
 				}
-				if (ackIndex == childs.Count - 1 && !IsCompleted)
+				if (ackIndex >= 0 && ackIndex == childs.Count - 1 && !IsCompleted)
 				{
 					Layer7Action action = childs[ackIndex];
 					if (action.Type == Layer7ActionType.Send)

@@ -489,6 +489,7 @@ namespace Evrivik.Protocols
                     // Resetting the parser here drops any half-received frame. Bytes that come
                     // after the reset start a fresh frame.
                     parserExpectedLength = -1;
+                    parserLENexpected = false;
                     parserStream.SetLength(0);
                     parserStream.Position = 0;
                     // Ack counters are reset without Interlocked. An ack counted at this moment

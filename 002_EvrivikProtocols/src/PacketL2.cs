@@ -495,7 +495,9 @@ namespace Evrivik.Protocols
                     writer.Write(data);
                 }
 
-                computedCrc16 = CRC16.Get(mem, (uint)(UsePreamble ? (PreambleLength + 1) : 1), mem.Length);
+                // From the control byte (after the preamble and sync byte) to the end of the data.
+                long crcOffset = UsePreamble ? (PreambleLength + 1) : 1;
+                computedCrc16 = CRC16.Get(mem, crcOffset, mem.Length - crcOffset);
                 writer.Write(computedCrc16);
 
                 return mem.ToArray();
