@@ -241,9 +241,7 @@ namespace Evrivik.Protocols
                                 {
                                     Array.Copy(temp, 0, buffer, bufferEnd, n1);
                                     bufferEnd += n1;
-                                    bytesToRead = bufferEnd >= bufferStart
-                                        ? bufferEnd - bufferStart
-                                        : MaxBufferSize - bufferStart + bufferEnd;
+                                    bytesToRead += n1;
                                 }
                                 else
                                 {
@@ -255,23 +253,27 @@ namespace Evrivik.Protocols
                                     n1 -= n2;
                                     Array.Copy(temp, n2, buffer, 0, n1);
                                     bufferEnd = n1;
-                                    // The new end passed the read position, so the oldest unread
-                                    // bytes were overwritten; start is moved up to discard them.
-                                    if (bufferEnd > bufferStart)
-                                    {
-                                        bufferStart = bufferEnd;
-                                    }
-                                    bytesToRead = MaxBufferSize - bufferStart + bufferEnd;
+                                    bytesToRead += n2 + n1;
+                                }
+                                // The new end passed the read position, so the oldest unread
+                                // bytes were overwritten; start is moved up to discard them.
+                                if (bytesToRead > MaxBufferSize)
+                                {
+                                    bufferStart = bufferEnd % MaxBufferSize;
+                                    bytesToRead = MaxBufferSize;
                                 }
                             }
+                            // The handler is read once, so an unsubscribe in between cannot leave it
+                            // null.
+                            PhysicalDeviceDataReceivedEventHandler handler = DataReceived;
                             // After a wrap, n1 holds only the part copied to the front, so when
                             // the data exactly fills to the array end it is 0 and no event is
                             // raised for that chunk.
                             if (n1 > 0)
                             {
-                                if (DataReceived != null)
+                                if (handler != null)
                                 {
-                                    DataReceived(this, new EventArgs());
+                                    handler(this, new EventArgs());
                                 }
                             }
                         }
@@ -555,6 +557,13 @@ namespace Evrivik.Protocols
             }
             catch (Exception exception)
             {
+                // A step that failed after the handle was opened closes it again, so IsOpen stays
+                // false and a later Open starts over. A running reader keeps its handle.
+                if (ftdi != null && (thread == null || !thread.IsAlive))
+                {
+                    ftdi.Close();
+                    ftdi = null;
+                }
                 throw new ConnectionException(exception.Message, exception);
             }
         }

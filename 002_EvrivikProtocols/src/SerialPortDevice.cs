@@ -47,12 +47,13 @@ namespace Evrivik.Protocols
 
 		/// <summary>
 		/// Runs on the SerialPort worker thread and only signals. Subscribers read the bytes
-		/// themselves.
+		/// themselves. The handler is read once, so an unsubscribe in between cannot leave it null.
 		/// </summary>
 		void SerialPortDataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
-			if (dataReceived != null)
-				dataReceived(this, new EventArgs());
+			PhysicalDeviceDataReceivedEventHandler handler = dataReceived;
+			if (handler != null)
+				handler(this, new EventArgs());
 		}
 
 		/// <summary>

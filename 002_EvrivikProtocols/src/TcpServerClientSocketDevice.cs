@@ -73,7 +73,7 @@ namespace Evrivik.Protocols
 							{
 								Array.Copy(receiveBuffer, 0, buffer, bufferEnd, bytesRead);
 								bufferEnd += bytesRead;
-								bytesToRead = bufferEnd - bufferStart;
+								bytesToRead += bytesRead;
 							}
 							else
 							{
@@ -84,19 +84,23 @@ namespace Evrivik.Protocols
 								bytesRead -= partialCount;
 								Array.Copy(receiveBuffer, partialCount, buffer, 0, bytesRead);
 								bufferEnd = bytesRead;
-								// When the wrapped write passes the read index, the read index is
-								// moved up to the write index, and the unread bytes in between are
-								// dropped.
-								if (bufferEnd > bufferStart)
-									bufferStart = bufferEnd;
-								bytesToRead = MaxBufferSize - bufferStart + bufferEnd;
+								bytesToRead += partialCount + bytesRead;
+							}
+							// When the write passes the read index, the read index is moved up to
+							// the write index, and the unread bytes in between are dropped.
+							if (bytesToRead > MaxBufferSize)
+							{
+								bufferStart = bufferEnd % MaxBufferSize;
+								bytesToRead = MaxBufferSize;
 							}
 						}
 
 						// Raised after the lock is released, so other readers are not blocked
-						// while handlers run.
-						if (bytesRead > 0 && dataReceived != null)
-							dataReceived(this, new EventArgs());
+						// while handlers run. The handler is read once, so an unsubscribe in
+						// between cannot leave it null.
+						PhysicalDeviceDataReceivedEventHandler handler = dataReceived;
+						if (bytesRead > 0 && handler != null)
+							handler(this, new EventArgs());
 					}
 					else
 					{

@@ -70,7 +70,7 @@ namespace Evrivik.Protocols
 							{
 								Array.Copy(readBuffer,0,buffer,bufferEnd,bytesRead);
 								bufferEnd+=bytesRead;
-								bytesToRead=bufferEnd-bufferStart;
+								bytesToRead+=bytesRead;
 							}
 							else
 							{
@@ -82,22 +82,24 @@ namespace Evrivik.Protocols
 								bytesRead-=first;
 								Array.Copy(readBuffer,first,buffer,0,bytesRead);
 								bufferEnd=bytesRead;
-								// When the write passes the read position, the unread bytes that
-								// were overwritten are dropped by moving the start to the write
-								// position.
-								if(bufferEnd>bufferStart)
-								{
-									bufferStart=bufferEnd;
-								}
-								bytesToRead=MaxBufferSize-bufferStart+bufferEnd;
+								bytesToRead+=first+bytesRead;
+							}
+							// When the write passes the read position, the unread bytes that were
+							// overwritten are dropped by moving the start to the write position.
+							if(bytesToRead>MaxBufferSize)
+							{
+								bufferStart=bufferEnd%MaxBufferSize;
+								bytesToRead=MaxBufferSize;
 							}
 						}
 
 						// The event is raised outside the lock, so a handler can call Read without
-						// blocking the reader.
-						if(bytesRead>0 && eventDataReceived!=null)
+						// blocking the reader. The handler is read once, so an unsubscribe in
+						// between cannot leave it null.
+						PhysicalDeviceDataReceivedEventHandler handler=eventDataReceived;
+						if(bytesRead>0 && handler!=null)
 						{
-							eventDataReceived(this,new EventArgs());
+							handler(this,new EventArgs());
 						}
 					}
 
@@ -288,6 +290,12 @@ namespace Evrivik.Protocols
 			}
 			catch(Exception e)
 			{
+				// A failed connect closes the socket it created, so no handle is left behind.
+				if(stream==null && socket!=null)
+				{
+					socket.Close();
+					socket=null;
+				}
 				throw new ConnectionException(e.Message,e);
 			}
 		}

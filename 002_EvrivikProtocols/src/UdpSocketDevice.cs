@@ -51,13 +51,15 @@ namespace Evrivik.Protocols
 			bufferStart=0;
 			bufferEnd=0;
 			bytesToRead=0;
-			// Receiving uses its own client bound to the local port equal to the remote port,
-			// apart from udpClient, which is used only for sending.
-			UdpClient remote=new UdpClient(port);
+			UdpClient remote=null;
 			IPEndPoint remoteEP=new IPEndPoint(IPAddress.Any,0);
 			
 			try
 			{
+				// Receiving uses its own client bound to the local port equal to the remote port,
+				// apart from udpClient, which is used only for sending. A port already in use ends
+				// the reader like any other failure.
+				remote=new UdpClient(port);
 				while(!stopThread)
 				{
 					// Checking Available first keeps Receive from blocking, so the loop can see
@@ -75,7 +77,7 @@ namespace Evrivik.Protocols
 								firstBuffer=readBuffer.Length;
 								Array.Copy(readBuffer,0,buffer,bufferEnd,firstBuffer);
 								bufferEnd+=firstBuffer;
-								bytesToRead=bufferEnd-bufferStart;
+								bytesToRead+=firstBuffer;
 							}
 							else
 							{
@@ -88,22 +90,24 @@ namespace Evrivik.Protocols
 								firstBuffer=readBuffer.Length-firstBuffer;
 								Array.Copy(readBuffer,MaxBufferSize-bufferEnd,buffer,0,firstBuffer);
 								bufferEnd=firstBuffer;
-								// When the write passes the read position, the overwritten unread
-								// bytes are discarded by moving the start up to the write
-								// position.
-								if(bufferEnd>bufferStart)
-								{
-									bufferStart=bufferEnd;
-								}
-								bytesToRead=MaxBufferSize-bufferStart+bufferEnd;
+								bytesToRead+=readBuffer.Length;
+							}
+							// When the write passes the read position, the overwritten unread
+							// bytes are discarded by moving the start up to the write position.
+							if(bytesToRead>MaxBufferSize)
+							{
+								bufferStart=bufferEnd%MaxBufferSize;
+								bytesToRead=MaxBufferSize;
 							}
 						}
 
 						// firstBuffer holds the count of the last piece copied, so an empty
-						// datagram raises no event.
-						if(firstBuffer>0 && eventDataReceived!=null)
+						// datagram raises no event. The handler is read once, so an unsubscribe
+						// in between cannot leave it null.
+						PhysicalDeviceDataReceivedEventHandler handler=eventDataReceived;
+						if(firstBuffer>0 && handler!=null)
 						{
-							eventDataReceived(this,new EventArgs());
+							handler(this,new EventArgs());
 						}
 					}
 
@@ -119,7 +123,10 @@ namespace Evrivik.Protocols
 			{
 				try
 				{
-					remote.Close();
+					if(remote!=null)
+					{
+						remote.Close();
+					}
 					udpClient.Close();
 				}
 				catch{}
@@ -294,6 +301,12 @@ namespace Evrivik.Protocols
 			}
 			catch(Exception e)
 			{
+				// A failed connect closes the client it created, so IsOpen stays false.
+				if(udpClient!=null)
+				{
+					udpClient.Close();
+					udpClient=null;
+				}
 				throw new ConnectionException(e.Message,e);
 			}
 		}

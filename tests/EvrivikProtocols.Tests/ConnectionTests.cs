@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Evrivik.Classes;
 using Evrivik.Protocols;
@@ -76,6 +78,67 @@ namespace EvrivikProtocols.Tests
 				ConnectionException e = Assert.IsAssignableFrom<ConnectionException>(link.Errors[0].Exception);
 				Assert.Equal(ConnectionException.ErrorConnectionLost, e.ErrorCode);
 				Assert.True(Link.WaitFor(() => link.Connection.State == ConnectionState.Disconnected));
+			}
+		}
+
+		[Fact]
+		public void TheTcpDevicesKeepTheirUnreadBytesWhenTheReceiveRingWraps()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			using (TcpSocketDevice device = new TcpSocketDevice(new TcpCommSettings { Address = "127.0.0.1", Port = port }))
+			{
+				device.Open();
+				using (Socket peer = listener.AcceptSocket())
+					RingKeepsUnreadBytesOverTheWrap(device, b => peer.Send(b));
+			}
+			// the server's side of a device that dialled in
+			using (TcpClient dialler = new TcpClient("127.0.0.1", port))
+			{
+				TcpServerClientCommSettings settings = new TcpServerClientCommSettings(new TcpServerCommSettings(), listener.AcceptSocket());
+				using (IPhysicalDevice device = (IPhysicalDevice)Activator.CreateInstance(typeof(Connection).Assembly.GetType("Evrivik.Protocols.TcpServerClientSocketDevice"), settings))
+				{
+					device.Open();
+					RingKeepsUnreadBytesOverTheWrap(device, b => dialler.GetStream().Write(b, 0, b.Length));
+				}
+			}
+			listener.Stop();
+		}
+
+		/// <summary>
+		/// Sends through send so that the device's 256 KiB receive ring wraps while bytes are unread,
+		/// and again just after the reader drained it to the ring's end.
+		/// </summary>
+		internal static void RingKeepsUnreadBytesOverTheWrap(IPhysicalDevice device, Action<byte[]> send)
+		{
+			byte[] bytes = new byte[400], read = new byte[400];
+			new Random(3).NextBytes(bytes);
+			Pass(device, send, 262144 - 144);
+			send(bytes.Take(300).ToArray()); // 144 bytes to the ring's end, 156 to its start
+			Assert.True(Link.WaitFor(() => device.BytesToRead == 300));
+			send(bytes.Skip(300).ToArray());
+			Assert.True(Link.WaitFor(() => device.BytesToRead == 400), "unread " + device.BytesToRead);
+			Assert.Equal(400, device.Read(read, 0, 400));
+			Assert.Equal(bytes, read);
+
+			Pass(device, send, 262144 - 256);
+			send(bytes.Take(10).ToArray());
+			Assert.True(Link.WaitFor(() => device.BytesToRead == 10), "unread " + device.BytesToRead);
+			Assert.Equal(10, device.Read(read, 0, 400));
+			Assert.Equal(bytes.Take(10), read.Take(10));
+		}
+
+		/// <summary>Sends count zero bytes in pieces, reading each piece as it arrives.</summary>
+		private static void Pass(IPhysicalDevice device, Action<byte[]> send, int count)
+		{
+			byte[] read = new byte[32768];
+			for (int n; count > 0; count -= n)
+			{
+				n = Math.Min(count, read.Length);
+				send(new byte[n]);
+				Assert.True(Link.WaitFor(() => device.BytesToRead == n));
+				Assert.Equal(n, device.Read(read, 0, n));
 			}
 		}
 

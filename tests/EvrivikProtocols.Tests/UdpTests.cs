@@ -1,5 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using DeviceStub;
 using Evrivik.Classes;
 using Evrivik.Protocols;
@@ -48,6 +52,36 @@ namespace EvrivikProtocols.Tests
 				Assert.Equal(AccessRight.Full, link.Connection.AccessRight);
 				Assert.Equal(1000u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
 				Assert.Equal(ConnectionType.Tcp, link.Connection.Type);
+			}
+		}
+
+		[Fact]
+		public void TheDeviceKeepsItsUnreadBytesWhenTheReceiveRingWraps()
+		{
+			int port = Link.FreePort();
+			using (UdpSocketDevice device = new UdpSocketDevice(new UdpCommSettings { Address = "127.0.0.1", Port = port }))
+			using (UdpClient sender = new UdpClient())
+			{
+				device.Open();
+				Assert.True(Link.WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port)));
+				ConnectionTests.RingKeepsUnreadBytesOverTheWrap(device, b => sender.Send(b, b.Length, "127.0.0.1", port));
+			}
+		}
+
+		[Fact]
+		public void ALocalPortInUseEndsTheDeviceAsALostLink()
+		{
+			// held as another program holds it: Mono's sockets would share the port by default
+			using (Socket holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+			{
+				holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+				holder.Bind(new IPEndPoint(IPAddress.Any, 0));
+				using (UdpSocketDevice device = new UdpSocketDevice(new UdpCommSettings { Address = "127.0.0.1", Port = ((IPEndPoint)holder.LocalEndPoint).Port }))
+				{
+					device.Open();
+					Assert.True(Link.WaitFor(() => !device.IsOpen));
+					Assert.Throws<ConnectionLostException>(() => device.BytesToRead);
+				}
 			}
 		}
 
