@@ -324,7 +324,8 @@ namespace Evrivik.Protocols
 			{
 				// No request has been armed yet, so the bytes stay in the port buffer. The next
 				// SendATRequest discards them before writing.
-				if (ATRequestWait == null)
+				ManualResetEvent wait = ATRequestWait;
+				if (wait == null)
 					return;
 
 				byte[] buffer = new byte[BytesToRead];
@@ -334,15 +335,20 @@ namespace Evrivik.Protocols
 					if (b == '\r')
 						Interlocked.Decrement(ref AwaitedCRCount);
 				
+				// A reply that comes after its request returned or timed out finds the request's
+				// event already disposed; there is nothing left to release then.
 				if (AwaitedCRCount <= 0)
-					ATRequestWait.Set();
+					try { wait.Set(); }
+					catch (ObjectDisposedException) { }
 			}
 			else
 			{
 				// Outside initialization this only signals; subscribers must read the bytes
-				// themselves through Read or ReadByte.
-				if (dataReceived != null)
-					dataReceived(this, new EventArgs());
+				// themselves through Read or ReadByte. The handler is read once, so an unsubscribe
+				// in between cannot leave it null.
+				PhysicalDeviceDataReceivedEventHandler handler = dataReceived;
+				if (handler != null)
+					handler(this, new EventArgs());
 			}
 		}
 
@@ -488,9 +494,18 @@ namespace Evrivik.Protocols
 						// port.
 						serialPort.DtrEnable = settings.DTR;
 						serialPort.RtsEnable = settings.RTS;
-						// Runs before wasOpened is set. If it throws, the port stays open with
-						// wasOpened still false.
-						Initialization();
+						// Runs before wasOpened is set. If it throws, initialization ends and the
+						// port is closed again, so a later Open starts over.
+						try
+						{
+							Initialization();
+						}
+						catch
+						{
+							IsInitialization = false;
+							serialPort.Close();
+							throw;
+						}
 						wasOpened = true;
 					}
 				}
@@ -633,8 +648,8 @@ namespace Evrivik.Protocols
 			// Setting saving
 			SendATRequest("ATO\r", "OK");
 
-			// Reached only when every request succeeded. An exception anywhere above leaves
-			// IsInitialization true.
+			// Reached only when every request succeeded. On an exception anywhere above, Open
+			// clears IsInitialization.
 			IsInitialization = false;
 		}
 

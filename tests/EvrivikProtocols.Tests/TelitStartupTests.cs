@@ -32,7 +32,7 @@ namespace EvrivikProtocols.Tests
 			RFiTelitDevice device = null;
 			List<string> commands = new List<string>();
 			List<Exception> faults = new List<Exception>();
-			bool stop = false;
+			bool stop = false, refuse = false;
 			try
 			{
 				for (int i = 0; i < 250 && !(File.Exists(dir + "/host") && File.Exists(dir + "/modem")); i++)
@@ -55,7 +55,13 @@ namespace EvrivikProtocols.Tests
 						l = l.TrimEnd('\r');
 						lock (commands)
 							commands.Add(l);
-						modem.Write(l == "AT/V" ? "2.1.0\r1.4\r" : l == "ATS192?" ? "T0042\r" : "OK\r");
+						modem.Write(l == "AT/V" ? "2.1.0\r1.4\r" : l == "ATS192?" ? "T0042\r" : refuse && l == "ATS206=3" ? "ERROR\r" : "OK\r");
+						// the line feed of ATR's reply comes after the request has returned
+						if (l == "ATR")
+						{
+							Thread.Sleep(50);
+							modem.Write("\n");
+						}
 					}
 				}) { IsBackground = true };
 				peer.Start();
@@ -99,6 +105,13 @@ namespace EvrivikProtocols.Tests
 					}, commands);
 				lock (faults)
 					Assert.Empty(faults);
+
+				// a refused setting ends the start-up with the port closed, so the next Open starts over
+				device.Close();
+				refuse = true;
+				Assert.Throws<ConnectionException>(() => device.Open());
+				Assert.False(device.IsOpen);
+				Assert.False(device.IsInitialization);
 			}
 			finally
 			{
