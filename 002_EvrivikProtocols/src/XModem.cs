@@ -91,6 +91,8 @@ namespace Evrivik.Protocols {
 
             if (data == null) throw new ArgumentNullException("Data cannot be null.");
 
+            // The event of a transfer that ended by itself is closed here, before it is replaced.
+            if (stopThread != null) stopThread.Close();
             stopThread = new ManualResetEvent(false);
             thread = new Thread(LayerThread);
             thread.Name = XModemThreadName;
@@ -104,9 +106,11 @@ namespace Evrivik.Protocols {
         /// that thread. Join would then wait on itself.
         /// </summary>
         public void Stop() {
-            if (IsActive) {
+            // The worker clears thread when it ends, so it is read once here.
+            Thread worker = thread;
+            if (worker != null) {
                 stopThread.Set();
-                if (thread.IsAlive) thread.Join();
+                if (worker.IsAlive) worker.Join();
                 thread = null;
 
                 stopThread.Close();
@@ -294,6 +298,7 @@ namespace Evrivik.Protocols {
                                 // CRC, and only plain XModem is upgraded.
                                 if (type == XModemType.XModem) type = XModemType.XModem_CRC;
                                 SetPacket(ref currentPacket, currentPacketID, data, currentPacketPosition);
+                                endOfTransmissionSent = currentPacket[0] == EOT;
                                 childLayer.SendBytes(currentPacket, null);
                                 OnPacketSent(currentPacketID, currentPacketPosition);
                                 break;
