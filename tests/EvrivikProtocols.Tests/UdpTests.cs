@@ -48,7 +48,9 @@ namespace EvrivikProtocols.Tests
 			{
 				UdpCommSettings settings = new UdpCommSettings { Address = DeviceAddress, Port = port, UserName = "1", Password = "1234" };
 				link.Connection.Connect(settings);
-				Assert.True(link.Ready.WaitOne(5000), "no login over UDP");
+				// Open binds the receiving port on a thread of its own: a reply that comes before it is
+				// lost, and the login is sent again after 10 s.
+				Assert.True(link.Ready.WaitOne(15000), "no login over UDP");
 				Assert.Equal(AccessRight.Full, link.Connection.AccessRight);
 				Assert.Equal(1000u, link.Ok(link.Connection.CreateGetDataAction(false, 103)).ReceivedData[0].CounterValue);
 				Assert.Equal(ConnectionType.Tcp, link.Connection.Type);
