@@ -1,4 +1,4 @@
-// Stand-in for the device, the peer of the protocol library (002): it speaks the device's side of
+// Stand-in for the device, the peer of the protocol library (EvrivikProtocols): it speaks the device's side of
 // layers 2, 4 and 7 through the library's own PacketL2, PacketL4 and PacketL7 classes over TCP or UDP
 // and answers from its own state: users and their access rights, data points and their archive,
 // clock, baud rate, modem state, restarts, drives and logs. It can also dial in to a TcpServer

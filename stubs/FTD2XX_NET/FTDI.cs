@@ -1,5 +1,5 @@
 // Stand-in for FTDI's managed wrapper FTD2XX_NET (FTD2XX_NET.dll) around its D2XX driver, which is not
-// published as a package. It holds only the members 002's FTD2XXDevice calls, with the D2XX constants,
+// published as a package. It holds only the members EvrivikProtocols' FTD2XXDevice calls, with the D2XX constants,
 // and behaves as a driver with no FTDI chip attached: it enumerates no device, opening any location
 // fails with FT_DEVICE_NOT_FOUND and every call on an unopened device gives FT_DEVICE_NOT_OPENED.
 // (FTD2XXDevice is only built when FTD2XX.dll loads, which it does not on this machine.)
