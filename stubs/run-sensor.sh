@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Runs SensorConfig (003) against the sensor stand-in: socat makes a pty pair whose program end
+# Runs SensorConfig against the sensor stand-in: socat makes a pty pair whose program end
 # is linked as /dev/ttyUSB0 (so SerialPort.GetPortNames lists it), stubs/SensorStub answers on
 # the other end, and SensorConfig runs under Mono with stubs/ptyshim preloaded (under xvfb-run
 # when there is no DISPLAY). All of them are stopped when SensorConfig exits.
@@ -9,12 +9,12 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 port="${SENSOR_PORT:-/dev/ttyUSB0}"
 shim="$root/stubs/ptyshim/bin/ptyshim.so"
 stub="$root/stubs/SensorStub/bin/Debug/net48/SensorStub.exe"
-app="$root/003_SensorConfig/bin/Debug/net48/SensorConfig.exe"
+app="$root/SensorConfig/bin/Debug/net48/SensorConfig.exe"
 
 mkdir -p "$(dirname "$shim")"
 [ "$shim" -nt "$root/stubs/ptyshim/ptyshim.c" ] || gcc -shared -fPIC -O2 -o "$shim" "$root/stubs/ptyshim/ptyshim.c" -ldl
 [ -f "$stub" ] || dotnet build "$root/stubs/SensorStub/SensorStub.csproj" >/dev/null
-[ -f "$app" ] || dotnet build "$root/003_SensorConfig/SensorConfig.csproj" >/dev/null
+[ -f "$app" ] || dotnet build "$root/SensorConfig/SensorConfig.csproj" >/dev/null
 
 work="$(mktemp -d)"
 pids=()

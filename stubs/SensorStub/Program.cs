@@ -1,6 +1,6 @@
-// SensorStub: a stand-in for the sensor device that SensorConfig (003) talks to over a serial
+// SensorStub: a stand-in for the sensor device that SensorConfig talks to over a serial
 // line. It is not the device: it runs under Mono on one end of a raw pty pair made by socat and
-// answers the requests SensorConfig sends (003_SensorConfig/src/Source/Base/Connection.cs) from its own
+// answers the requests SensorConfig sends (SensorConfig/src/Source/Base/Connection.cs) from its own
 // registers: address, identification, measured values and configuration.
 //
 // A pty has no line speed of its own, so the device's speed is checked against the speed the
