@@ -362,11 +362,11 @@ namespace Evrivik.Config5
             parameters.IncludeDebugInformation = false;
             parameters.ReferencedAssemblies.Add("mscorlib.dll");
             parameters.ReferencedAssemblies.Add("System.dll");
-            var sctlib = System.Reflection.Assembly.GetAssembly(typeof(ConfDefinition));
-            if (sctlib != null)
-                parameters.ReferencedAssemblies.Add(sctlib.Location);
+            var evrivikLib = System.Reflection.Assembly.GetAssembly(typeof(ConfDefinition));
+            if (evrivikLib != null)
+                parameters.ReferencedAssemblies.Add(evrivikLib.Location);
             else
-                throw new InternalErrorException("ConfDefinition compile error: Missing LormeBex.dll");
+                throw new InternalErrorException("ConfDefinition compile error: Missing Evrivik.dll");
 
             results = codeProvider.CompileAssemblyFromSource(parameters, new string[] { source });
             return results.Errors.Count == 0;
