@@ -904,9 +904,9 @@ namespace Evrivik
 			return (o is float || o is double || o is decimal);
 		}
 
-		public static DateTime EvrivikTimeToDateTime(double scttime)
+		public static DateTime EvrivikTimeToDateTime(double evrivikTime)
 		{
-			return Year2000.AddSeconds(scttime);
+			return Year2000.AddSeconds(evrivikTime);
 		}
 
 		public static uint DateTimeToEvrivikTime(DateTime date)
@@ -920,14 +920,14 @@ namespace Evrivik
 			return date.Subtract(Year2000).TotalSeconds;
 		}
 
-		public static string EvrivikTimeToString(double scttime)
+		public static string EvrivikTimeToString(double evrivikTime)
 		{
-			return EvrivikTimeToDateTime(scttime).ToString(EvrivikTimeFormat);
+			return EvrivikTimeToDateTime(evrivikTime).ToString(EvrivikTimeFormat);
 		}
 
-		public static string EvrivikTimeExToString(double scttime)
+		public static string EvrivikTimeExToString(double evrivikTime)
 		{
-			return Utils.EvrivikTimeToDateTime(scttime).ToString(EvrivikTimeExFormat);
+			return Utils.EvrivikTimeToDateTime(evrivikTime).ToString(EvrivikTimeExFormat);
 		}
 
 		public static TimeoutType GetTimeoutType(string format)
