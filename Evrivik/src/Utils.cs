@@ -35,7 +35,7 @@ namespace Evrivik
 		/// <summary>
 		/// The largest 32-bit time is 4294967295 seconds after the epoch, roughly year 2136.
 		/// </summary>
-		public static readonly DateTime MaxEvrivikDateTime = EvrivikTimeToDateTime(unchecked((double)0xFFFFFFFF));
+		public static readonly DateTime MaxEvrivikDateTime = EvrivikTimeToDateTime(0xFFFFFFFF);
 
 		public static string EvrivikTimeFormat = "d/M/yyyy HH:mm:ss.FFF";
 		public static string EvrivikTimeExFormat = "d/M/yyyy HH:mm:ss.fff";
