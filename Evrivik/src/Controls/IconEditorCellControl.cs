@@ -139,8 +139,7 @@ namespace Evrivik.Controls
         {
             // These keys stay with the text box for caret movement. Any other key goes to the grid
             // unless the grid does not want it.
-            Keys key = (keyData & Keys.KeyCode);
-            switch (key)
+            switch (keyData & Keys.KeyCode)
             {
                 case Keys.Space:
                 case Keys.Tab:
