@@ -60,7 +60,6 @@ namespace Evrivik.Classes
                     // Key end
                     else if (FormatString[i]==KEY_END & IsInKeyName)
                     {
-						key.ToString();
                         TextFormattingItem item = new TextFormattingItem(key.ToString(), true);
                         textFormatting.mItems.Add(item);
                         key.Remove(0, key.Length);
