@@ -9,7 +9,7 @@ using Xunit;
 namespace Evrivik.Tests
 {
     /// <summary>
-    /// Job 15: each control edits or shows a value in a shown window (under Xvfb).
+    /// Each control edits or shows a value in a shown window (under Xvfb).
     /// </summary>
     public class ControlTests : IDisposable
     {
