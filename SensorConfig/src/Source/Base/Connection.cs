@@ -76,15 +76,15 @@ namespace SensorConfig.Source.Base
 		{
 			this.appConfig = config;
 			this.AddTextF = AddTextFunction;
-			this.ActivateReadData_InvokeTest = ActivateReadData;
+			this.ActivateReadData = ActivateReadData;
 			this.DisconnectFunction = DisconectFunc;
 			this.ChangeSpeed = Change;
 			this.EndScan = endScan;
-			this.ChangeAddressText_TestInvoke = ChangeAddressText;
-			this.ConfigBlock_InvokeTest = ConfigBlock;
-			this.ConfigReadForm_InvokeTest = ConfigReadForm;
+			this.ChangeAddressText = ChangeAddressText;
+			this.ConfigBlock = ConfigBlock;
+			this.ConfigReadForm = ConfigReadForm;
 			this.ConfigMessageBox = configMessageBox;
-			this.ChangeErrorCount_InvokeTest = ChangeErrorCount;
+			this.ChangeErrorCount = ChangeErrorCount;
 			this.AddTimeoutRow = addTimeoutRow;
 			this.AddRow = addRow;
 		}
@@ -353,9 +353,9 @@ namespace SensorConfig.Source.Base
 		private SensorConfigForm.SetLogDelegate AddTextF;
 
 		/// <summary>
-		/// The activate read data _ invoke test.
+		/// The activate read data.
 		/// </summary>
-		private SensorConfigForm.ActivateReadDataDelegte ActivateReadData_InvokeTest;
+		private SensorConfigForm.ActivateReadDataDelegte ActivateReadData;
 
 		/// <summary>
 		/// The run.
@@ -401,7 +401,7 @@ namespace SensorConfig.Source.Base
 					{
 						bool spojenieOK = this.SpracovanieDatHwSw(Data, DataPos);
 						// Reading is re-enabled whether or not the reply was accepted.
-						this.ActivateReadData_InvokeTest.Invoke(true);
+						this.ActivateReadData.Invoke(true);
 
 						// Spracovanie Dat
 						if (spojenieOK)
@@ -448,19 +448,19 @@ namespace SensorConfig.Source.Base
 		private SensorConfigForm.VoidParametersDelegare EndScan;
 
 		/// <summary>
-		/// The change address text _ test invoke.
+		/// The change address text.
 		/// </summary>
-		private SensorConfigForm.ChangeAddessTextDelegate ChangeAddressText_TestInvoke;
+		private SensorConfigForm.ChangeAddessTextDelegate ChangeAddressText;
 
 		/// <summary>
-		/// The config block _ invoke test.
+		/// The config block.
 		/// </summary>
-		private SensorConfigForm.ActivateReadDataDelegte ConfigBlock_InvokeTest;
+		private SensorConfigForm.ActivateReadDataDelegte ConfigBlock;
 
 		/// <summary>
-		/// The config read form _ invoke test.
+		/// The config read form.
 		/// </summary>
-		private SensorConfigForm.ConfigFormDelegate ConfigReadForm_InvokeTest;
+		private SensorConfigForm.ConfigFormDelegate ConfigReadForm;
 
 		/// <summary>
 		/// The config message box.
@@ -468,9 +468,9 @@ namespace SensorConfig.Source.Base
 		private SensorConfigForm.ConfigMessageBoxDelegate ConfigMessageBox;
 
 		/// <summary>
-		/// The change error count _ invoke test.
+		/// The change error count.
 		/// </summary>
-		private SensorConfigForm.VoidParametersDelegare ChangeErrorCount_InvokeTest;
+		private SensorConfigForm.VoidParametersDelegare ChangeErrorCount;
 
 		/// <summary>
 		/// The Add Timeout Row.
@@ -1015,7 +1015,7 @@ namespace SensorConfig.Source.Base
 				switch (this.CommandState)
 				{
 				case 1: // ziadost o zmenu adresy
-					this.ChangeAddressText_TestInvoke.Invoke("New address send...");
+					this.ChangeAddressText.Invoke("New address send...");
 
 					break;
 				case 2: // Nastavenie CPU_Sensors
@@ -1064,7 +1064,7 @@ namespace SensorConfig.Source.Base
 
 								// Spracovanie Dat
 								this.SpracovanieDatHwSw(Data, DataPos);
-								this.ActivateReadData_InvokeTest.Invoke(true);
+								this.ActivateReadData.Invoke(true);
 
 								// koniec komunikacie
 								this.pokracovat = false;
@@ -1134,18 +1134,18 @@ namespace SensorConfig.Source.Base
 								if ((DataPos == 8) && (Data[1] == 16) && (Data[3] == 8) && (Data[5] == 1))
 								{
 									this.appConfig.AdresaZariadenia = Data[0];
-									this.ChangeAddressText_TestInvoke.Invoke("Changed OK");
+									this.ChangeAddressText.Invoke("Changed OK");
 								}
 								else
 								{
-									this.ChangeAddressText_TestInvoke.Invoke("Changed Error");
+									this.ChangeAddressText.Invoke("Changed Error");
 									KoniecPrikazov = true;
 								}
 
 								// koniec komunikacie
 								this.pokracovat = false;
 
-								this.ConfigBlock_InvokeTest.Invoke(true);
+								this.ConfigBlock.Invoke(true);
 								this.CommandState = 0;
 
 								break;
@@ -1189,7 +1189,7 @@ namespace SensorConfig.Source.Base
 											else
 											{
 												this.ZoznamPrikazov.Clear();
-												this.ConfigBlock_InvokeTest.Invoke(true);
+												this.ConfigBlock.Invoke(true);
 												this.pokracovat = false;
 												this.CommandState = 0;
 												break;
@@ -1243,7 +1243,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1260,8 +1260,8 @@ namespace SensorConfig.Source.Base
 									// The first argument tells the form which field the byte is
 									// for: 1 and 2 are the two bytes of register 0x0A, and 3 to 7
 									// follow the sensor registers in queue order.
-									this.ConfigReadForm_InvokeTest.Invoke(1, Data[3]);
-									this.ConfigReadForm_InvokeTest.Invoke(2, Data[4]);
+									this.ConfigReadForm.Invoke(1, Data[3]);
+									this.ConfigReadForm.Invoke(2, Data[4]);
 									this.AddTextF.Invoke("I: " + "Read CPU-Sensors OK...");
 								}
 								else
@@ -1297,7 +1297,7 @@ namespace SensorConfig.Source.Base
 											else
 											{
 												this.ZoznamPrikazov.Clear();
-												this.ConfigBlock_InvokeTest.Invoke(true);
+												this.ConfigBlock.Invoke(true);
 												this.pokracovat = false;
 												this.CommandState = 0;
 												break;
@@ -1351,7 +1351,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1423,7 +1423,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1459,7 +1459,7 @@ namespace SensorConfig.Source.Base
 										else
 										{
 											this.ZoznamPrikazov.Clear();
-											this.ConfigBlock_InvokeTest.Invoke(true);
+											this.ConfigBlock.Invoke(true);
 											this.pokracovat = false;
 											this.CommandState = 0;
 											break;
@@ -1512,7 +1512,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1584,7 +1584,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1613,7 +1613,7 @@ namespace SensorConfig.Source.Base
 									else
 									{
 										this.ZoznamPrikazov.Clear();
-										this.ConfigBlock_InvokeTest.Invoke(true);
+										this.ConfigBlock.Invoke(true);
 										this.pokracovat = false;
 										this.CommandState = 0;
 										break;
@@ -1665,7 +1665,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1688,7 +1688,7 @@ namespace SensorConfig.Source.Base
 
 								// Pressure is the last possible step, so after it the sequence
 								// always ends, whatever remains queued.
-								this.ConfigBlock_InvokeTest.Invoke(true);
+								this.ConfigBlock.Invoke(true);
 								this.pokracovat = false;
 								this.CommandState = 0;
 								break;
@@ -1698,7 +1698,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(3, Data[3]);
+									this.ConfigReadForm.Invoke(3, Data[3]);
 
 									this.AddTextF.Invoke("I: " + "Temp-Sensor Read OK...");
 								}
@@ -1759,7 +1759,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1770,7 +1770,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(4, Data[4]);
+									this.ConfigReadForm.Invoke(4, Data[4]);
 									this.AddTextF.Invoke("I: " + "Temp Sensor Time To Read OK...");
 								}
 								else
@@ -1796,7 +1796,7 @@ namespace SensorConfig.Source.Base
 										else
 										{
 											this.ZoznamPrikazov.Clear();
-											this.ConfigBlock_InvokeTest.Invoke(true);
+											this.ConfigBlock.Invoke(true);
 											this.pokracovat = false;
 											this.CommandState = 0;
 											break;
@@ -1849,7 +1849,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1862,7 +1862,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(5, Data[4]);
+									this.ConfigReadForm.Invoke(5, Data[4]);
 
 									this.AddTextF.Invoke("I: " + "RH Sensor Read OK...");
 								}
@@ -1923,7 +1923,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -1934,7 +1934,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(6, Data[4]);
+									this.ConfigReadForm.Invoke(6, Data[4]);
 									this.AddTextF.Invoke("I: " + "RH Sensor Time To Read OK...");
 								}
 								else
@@ -1953,7 +1953,7 @@ namespace SensorConfig.Source.Base
 									else
 									{
 										this.ZoznamPrikazov.Clear();
-										this.ConfigBlock_InvokeTest.Invoke(true);
+										this.ConfigBlock.Invoke(true);
 										this.pokracovat = false;
 										this.CommandState = 0;
 										break;
@@ -2005,7 +2005,7 @@ namespace SensorConfig.Source.Base
 								}
 								else
 								{
-									this.ConfigBlock_InvokeTest.Invoke(true);
+									this.ConfigBlock.Invoke(true);
 									this.pokracovat = false;
 									this.CommandState = 0;
 									break;
@@ -2018,7 +2018,7 @@ namespace SensorConfig.Source.Base
 								this.AddTextF.Invoke("R: " + BitConverter.ToString(Data, 0, DataPos).Replace("-", " "));
 								if ((DataPos == 7) && (Data[1] == 3) && (Data[2] == 2))
 								{
-									this.ConfigReadForm_InvokeTest.Invoke(7, Data[4]);
+									this.ConfigReadForm.Invoke(7, Data[4]);
 									this.AddTextF.Invoke("I: " + "Press Sensor Time To Read OK...");
 								}
 								else
@@ -2027,7 +2027,7 @@ namespace SensorConfig.Source.Base
 									KoniecPrikazov = true;
 								}
 
-								this.ConfigBlock_InvokeTest.Invoke(true);
+								this.ConfigBlock.Invoke(true);
 								this.pokracovat = false;
 								this.CommandState = 0;
 								break;
@@ -2045,7 +2045,7 @@ namespace SensorConfig.Source.Base
 							this.ZoznamPrikazov.Clear();
 							KoniecPrikazov = true;
 							this.pokracovat = false;
-							this.ConfigBlock_InvokeTest.Invoke(true);
+							this.ConfigBlock.Invoke(true);
 							this.CommandState = 0;
 
 							DataPos = 0;
@@ -2108,7 +2108,7 @@ namespace SensorConfig.Source.Base
 		{
 			// The form is blocked before anything is queued, and RunSend unblocks it when the
 			// sequence ends.
-			this.ConfigBlock_InvokeTest.Invoke(false);
+			this.ConfigBlock.Invoke(false);
 			this.PrebiehajuciZapis = true;
 			// Register 0x0A takes both bytes: CPUByte in the high value byte (index 7) and
 			// SensorsByte in the low one (index 8). Each frame is checksummed right after its
@@ -2193,7 +2193,7 @@ namespace SensorConfig.Source.Base
 		/// </summary>
 		public void ReadConfig()
 		{
-			this.ConfigBlock_InvokeTest.Invoke(false);
+			this.ConfigBlock.Invoke(false);
 			this.PrebiehajuceCitanie = true;
 
 			// Read frame: address, function 0x03, register, count 1, checksum. It is 8 bytes with
@@ -2340,13 +2340,13 @@ namespace SensorConfig.Source.Base
 							// just like no reply at all.
 							if (!this.SpracovanieDat(Data, DataPos))
 							{
-								this.ChangeErrorCount_InvokeTest.Invoke();
+								this.ChangeErrorCount.Invoke();
 								this.AddTextF.Invoke("I: " + "TimeOut");
 								this.AddTimeoutRow.Invoke();
 							}
 
 							// Reading is re-enabled on every outcome, so the next poll can start.
-							this.ActivateReadData_InvokeTest.Invoke(true);
+							this.ActivateReadData.Invoke(true);
 
 							// Spracovanie Dat
 							this.pokracovat = false;
@@ -2354,10 +2354,10 @@ namespace SensorConfig.Source.Base
 						else
 						{
 							this.pokracovat = false;
-							this.ChangeErrorCount_InvokeTest.Invoke();
+							this.ChangeErrorCount.Invoke();
 							this.AddTextF.Invoke("I: " + "TimeOut");
 							this.AddTimeoutRow.Invoke();
-							this.ActivateReadData_InvokeTest.Invoke(true);
+							this.ActivateReadData.Invoke(true);
 						}
 
 						DataPos = 0;
