@@ -2390,8 +2390,8 @@ namespace SensorConfig.Source.Base
 			float humidityConstant = -4f;
 			float humidityLinearCoefficient = 0.0405f;
 			float humidityQuadCoefficients = -0.0000028f;
-			float soilMoistureConstant = 0.01f;
-			float soilMoistureLinearCoefficient = 0.00008f;
+			float humidityTemperatureConstant = 0.01f;
+			float humidityTemperatureLinearCoefficient = 0.00008f;
 
 			// Only function byte 3 counts as a data reply and only then does this return true. A
 			// reply with byte 3 but fewer than 13 bytes still returns true without adding a row.
@@ -2439,7 +2439,7 @@ namespace SensorConfig.Source.Base
 													+ humidityConstant;
 
 						// float
-						float humidity = ((temperatureVolt - 25) * (soilMoistureConstant + (soilMoistureLinearCoefficient * RPh)))
+						float humidity = ((temperatureVolt - 25) * (humidityTemperatureConstant + (humidityTemperatureLinearCoefficient * RPh)))
 							               + humidityNonLinear;
 
 						// Humidity is a quadratic in the raw word at Data[5..6] plus a correction
