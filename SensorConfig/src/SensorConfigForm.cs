@@ -540,7 +540,7 @@ namespace SensorConfig
                 if (Text[i] >= 'A' && Text[i] <= 'F' || Text[i] >= '0' && Text[i] <= '9')
                     validText = validText + Text[i];
                 else if (Text[i] >= 'a' && Text[i] <= 'f')
-                    validText = validText + (char)(Text[i] + (int)'A' - (int)'a');
+                    validText = validText + (char)(Text[i] + 'A' - 'a');
 
             }
             BurstCharakter_textBox.Text = validText;

@@ -2476,9 +2476,9 @@ namespace SensorConfig.Source.Base
 						// is bits 5–4 and status2 is bits 3–2. For example 0xD6 gives status1 = 3,
 						// status3 = 1 and status2 = 1; bits 1–0 reach the row only through the raw
 						// StatusH.
-						int status1 = (int)(StatusH / 64);
-						int status2 = (int)((StatusH % 16) / 4);
-						int status3 = (int)((StatusH % 64) / 16);
+						int status1 = StatusH / 64;
+						int status2 = (StatusH % 16) / 4;
+						int status3 = (StatusH % 64) / 16;
 
 						this.AddRow.Invoke(temp1, temperatureVolt, humidity, dewPointTemp, status1, status2, status3, StatusH, StatusL);
 					}
