@@ -40,7 +40,7 @@ namespace SensorConfig
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
                 // Set language
-                string lang = "en";
+                string lang = Globals.DefaultCultureName;
                 String[] CommandLineArguments = Environment.GetCommandLineArgs();
                 // Element 0 is the program path. The switch matches in any case, the last value
                 // wins, and a trailing switch with no value is ignored.
@@ -69,7 +69,7 @@ namespace SensorConfig
             {
                 // Reached by setup failures; exceptions on the UI thread during Run go to the
                 // ThreadException handler.
-                ExceptionForm.Show(null, "SensorConfig", e, true);
+                ExceptionForm.Show(null, Globals.AppName, e, true);
             }
         }
     }

@@ -103,7 +103,7 @@ namespace SensorConfig
             ConfigFileObj=new ConfigFile(AppParameters);
             InitializeComponent();
 
-            this.Text = String.Format("{0} {1}{2}", Globals.AppName, Globals.AppVersion," RC1");
+            this.Text = String.Format("{0} {1}{2}", Globals.AppName, Globals.AppVersion,Globals.AppVersionPostfix);
             ChangeDelegate = new ChangeSpeedDelegate(ChnageDelegateFunc);
 
             AdresaZariadenia_ComboBox.Items.Clear();
@@ -634,10 +634,10 @@ namespace SensorConfig
         private void menuitemHelp_ChangeLog_Click(object sender, EventArgs e)
         {
             string htmlFileName = System.IO.Path.Combine(Globals.AppPath,
-                String.Format("SensorConfig.changelog.{0}.html", Globals.CurrentLanguage));
+                String.Format(Globals.ChangeLogFileName_Format, Globals.CurrentLanguage));
 
             if (!File.Exists(htmlFileName))
-                htmlFileName = System.IO.Path.Combine(Globals.AppPath, "SensorConfig.changelog.html");
+                htmlFileName = System.IO.Path.Combine(Globals.AppPath, Globals.ChangeLogFileNameDefault);
 
             HtmlViewerForm.Show(this, Strings.ChangeLog, htmlFileName);
         }
@@ -645,10 +645,10 @@ namespace SensorConfig
         private void menuitemHelp_UserManual_Click(object sender, EventArgs e)
         {
             String pdfFile = System.IO.Path.Combine(Globals.AppPath,
-                String.Format("SensorConfig.{0}.pdf", Globals.CurrentLanguage));
+                String.Format(Globals.UsersManualFileName_Format, Globals.CurrentLanguage));
 
             if (!System.IO.File.Exists(pdfFile))
-                pdfFile = System.IO.Path.Combine(Globals.AppPath, "SensorConfig.pdf");
+                pdfFile = System.IO.Path.Combine(Globals.AppPath, Globals.UsersManualFileNameDefault);
 
             try
             {
