@@ -233,9 +233,9 @@ namespace SensorConfig
 
             //Povodne defaultne nastavenie spravnej konfiguracie*/
             this.Speed_combo.SelectedIndex = 1;
-            this.Parity_combo.SelectedIndex = 0;
+            this.Parity_combo.SelectedIndex = (int)NSerial.Parity.none;
             this.StopBits_combo.SelectedIndex = 1;
-            this.DataBits_combo.SelectedIndex = 2;
+            this.DataBits_combo.SelectedIndex = (int)NSerial.DataBits.Bit8;
             this.BurstCharRepeat_comboBox.SelectedIndex = 2;
             this.CommTimeOut_combo.SelectedIndex = 5;
             this.BurstDelay_comboBox.SelectedIndex = 4;
