@@ -293,7 +293,7 @@ namespace Evrivik.Protocols
 
         private bool layer4ImmediateReinit = true;
         private ManualResetEvent stopThread = new ManualResetEvent(false);
-        private object reinitEvent = new object();
+        private object reinitLock = new object();
         private ManualResetEvent invalidBytesEvent = new ManualResetEvent(false);
         private MemoryStream invalidBytes = new MemoryStream(MaxInvalidBytesLength);
         /// <summary>
@@ -482,7 +482,7 @@ namespace Evrivik.Protocols
         {
             // TryEnter skips a reinit callback that comes while another one is still running,
             // instead of waiting for it.
-            if (System.Threading.Monitor.TryEnter(reinitEvent))
+            if (System.Threading.Monitor.TryEnter(reinitLock))
             {
                 try
                 {
@@ -508,7 +508,7 @@ namespace Evrivik.Protocols
                 }
                 finally
                 {
-                    Monitor.Exit(reinitEvent);
+                    Monitor.Exit(reinitLock);
                 }
             }
         }

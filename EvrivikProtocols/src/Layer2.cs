@@ -98,7 +98,7 @@ namespace Evrivik.Protocols
 
         public int TelitFlags { get; set; }
 
-        object reinitEvent = new object();
+        object reinitLock = new object();
 
         Queue ReceivedData = Queue.Synchronized(new Queue());
         Queue SendPackets = Queue.Synchronized(new Queue());
@@ -860,7 +860,7 @@ namespace Evrivik.Protocols
         /// </summary>
         public void Reinitialize(bool value, PacketSettings settings)
         {
-            if (System.Threading.Monitor.TryEnter(this.reinitEvent))
+            if (System.Threading.Monitor.TryEnter(this.reinitLock))
             {
                 try
                 {
@@ -876,7 +876,7 @@ namespace Evrivik.Protocols
                         ChildLayer.Reinitialize(value, settings);
                 }
                 finally
-                { System.Threading.Monitor.Exit(this.reinitEvent); }
+                { System.Threading.Monitor.Exit(this.reinitLock); }
             }
         }
 

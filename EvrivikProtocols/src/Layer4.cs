@@ -63,8 +63,8 @@ namespace Evrivik.Protocols
 		/// <summary>Authentication packet timestamp.</summary>
 		private int AuthPacketTimestamp;
 
-		/// <summary>Reinitialization puddle.</summary>
-		private object reinitEvent = new object();
+		/// <summary>Reinitialization lock.</summary>
+		private object reinitLock = new object();
 
 		/// <summary>Wait init ack.</summary>
 		private bool waitInitACK;
@@ -797,7 +797,7 @@ namespace Evrivik.Protocols
 		{
 			// TryEnter makes a reinitialization that is already running, including one reached
 			// from itself, skip instead of block or repeat.
-			if (Monitor.TryEnter(reinitEvent))
+			if (Monitor.TryEnter(reinitLock))
 			{
 				try
 				{
@@ -876,7 +876,7 @@ namespace Evrivik.Protocols
 				}
 				finally
 				{
-					Monitor.Exit(reinitEvent);
+					Monitor.Exit(reinitLock);
 				}
 			}
 		}
