@@ -216,7 +216,7 @@ namespace Evrivik.Protocols
 
                         // Only settings frames (protocol 6) expect an acknowledgement. Other
                         // frames are sent once and forgotten.
-                        if (e.First.IsLayer2Header && e.First.Layer2Protocol == 6)
+                        if (e.First.IsLayer2Header && e.First.Layer2Protocol == PacketL2.Protocol2_RFi_Settings)
                         {
                             this.PacketNeedAck = e;
                             this.ackPacketTicks = Environment.TickCount;
@@ -273,15 +273,15 @@ namespace Evrivik.Protocols
                         // only a Layer3 header reach neither branch, so they are dropped here.
                         switch (e.First.Layer2Protocol)
                         {
-                            case 0: // RFiAck.
+                            case PacketL2.Protocol2_ACK: // RFiAck.
                                 // Any protocol 0 packet clears the pending ack. It is not matched
                                 // against the frame that was sent.
                                 this.PacketNeedAck = null;
                                 break;
-                            case 4: // RFiSearchResponse.
+                            case PacketL2.Protocol2_SEARCH_Response: // RFiSearchResponse.
                                 OnSearchResponse(e.First);
                                 break;
-                            case 5: // RFiData.
+                            case PacketL2.Protocol2_SSP: // RFiData.
                                 if (this.ParentLayer != null)
                                     this.ParentLayer.AppendBytes(e.First.Data, e.Second);
                                 break;
@@ -302,7 +302,7 @@ namespace Evrivik.Protocols
         TelitPacket CreateTelitPacketForSend(PacketL2 packet)
         {
             TelitPacket result = new TelitPacket();
-            if (packet.DestinationPhysicalAddress == 65535)
+            if (packet.DestinationPhysicalAddress == PacketL2.Address_Broadcast)
                 result.Address = 0;
             else
                 result.Address = packet.DestinationPhysicalAddress;
@@ -366,7 +366,7 @@ namespace Evrivik.Protocols
             if (this.RFiType == Layer2RFiType.Evrivik)
             { // connection initialization
                 PacketSettings settings = new PacketSettings();
-                settings.Layer2Protocol = 6; // RFiSettings.
+                settings.Layer2Protocol = PacketL2.Protocol2_RFi_Settings; // RFiSettings.
                 settings.SourcePhysicalAddress = this.SourcePhysicalAddress;
                 settings.SourceLogicalAddress = this.SourceLogicalAddress;
                 settings.RFiSettings.Channel = (byte)(this.Channel & 0xff);
@@ -408,8 +408,8 @@ namespace Evrivik.Protocols
                     {
                         PacketSettings settings = new PacketSettings();
                         settings.SourcePhysicalAddress = this.SourcePhysicalAddress;
-                        settings.DestinationPhysicalAddress = 65535;
-                        settings.Layer2Protocol = 3; // RFiSearchRequest.
+                        settings.DestinationPhysicalAddress = PacketL2.Address_Broadcast;
+                        settings.Layer2Protocol = PacketL2.Protocol2_SEARCH_Request; // RFiSearchRequest.
                         SendBytes(null, settings);
                     }
                     break;
@@ -417,8 +417,8 @@ namespace Evrivik.Protocols
                     {
                         PacketSettings settings = new PacketSettings();
                         settings.SourcePhysicalAddress = this.SourcePhysicalAddress;
-                        settings.DestinationPhysicalAddress = 65535;
-                        settings.Layer2Protocol = 3; // RFiSearchRequest.
+                        settings.DestinationPhysicalAddress = PacketL2.Address_Broadcast;
+                        settings.Layer2Protocol = PacketL2.Protocol2_SEARCH_Request; // RFiSearchRequest.
                         SendBytes(null, settings);
                     }
                     break;
@@ -441,7 +441,7 @@ namespace Evrivik.Protocols
                         PacketSettings settings = new PacketSettings();
                         settings.SourcePhysicalAddress = this.SourcePhysicalAddress;
                         settings.DestinationPhysicalAddress = destinationPhysicalAddress;
-                        settings.Layer2Protocol = 3; // RFiSearchRequest.
+                        settings.Layer2Protocol = PacketL2.Protocol2_SEARCH_Request; // RFiSearchRequest.
                         SendBytes(null, settings);
                     }
                     break;
@@ -450,7 +450,7 @@ namespace Evrivik.Protocols
                         PacketSettings settings = new PacketSettings();
                         settings.SourcePhysicalAddress = this.SourcePhysicalAddress;
                         settings.DestinationPhysicalAddress = destinationPhysicalAddress;
-                        settings.Layer2Protocol =3;// RFiSearchRequest.
+                        settings.Layer2Protocol =PacketL2.Protocol2_SEARCH_Request;// RFiSearchRequest.
                         SendBytes(null, settings);
                     }
                     break;
@@ -573,7 +573,7 @@ namespace Evrivik.Protocols
                             parserTelitRSSIExpected = false;
                         }
                     }
-                    else if (c == 0xA5 && parserStream.Length == 0)
+                    else if (c == PacketL2.Sync && parserStream.Length == 0)
                     {
                         parserStream.Position = 0;
                         parserStream.WriteByte(c);
@@ -586,7 +586,7 @@ namespace Evrivik.Protocols
                         this.parserCTR = c;
                         // CTR must have bit 7 set. Otherwise the frame is dropped and the parser
                         // waits for the next 0xA5.
-                        if ((this.parserCTR & 0x80) != 0x80)
+                        if ((this.parserCTR & PacketL2.CTR_LenPresent) != PacketL2.CTR_LenPresent)
                         { // Wrong CTR.
                             parserStream.SetLength(0);
                             parserStream.Position = 0;
@@ -595,7 +595,7 @@ namespace Evrivik.Protocols
                         else
                         {
                             // CTR bit 6 selects a 2-byte length.
-                            if ((this.parserCTR & 0x40) == 0x40)
+                            if ((this.parserCTR & PacketL2.CTR_Len2B) == PacketL2.CTR_Len2B)
                                 this.parserLenSize = 2;
                             else
                                 this.parserLenSize = 1;
@@ -721,7 +721,7 @@ namespace Evrivik.Protocols
                         if (parserTelitPacket.Packet != null)
                         {
                             // NOTE: Nastavime pre ucely fwLaunching.DeviceSearchListForm.
-                            if (parserTelitPacket.Packet.IsLayer2Header && parserTelitPacket.Packet.Layer2Protocol == 4 && parserTelitPacket.Packet.DataLength >= 5)
+                            if (parserTelitPacket.Packet.IsLayer2Header && parserTelitPacket.Packet.Layer2Protocol == PacketL2.Protocol2_SEARCH_Response && parserTelitPacket.Packet.DataLength >= 5)
                                 parserTelitPacket.Packet.Data[4] = c;
 
                             OnTelitPacketReceived(parserTelitPacket);
@@ -783,31 +783,31 @@ namespace Evrivik.Protocols
             {
                 switch (settings.Layer2Protocol)
                 {
-                    case 3: // RFiSearchRequest.
-                        packet.Layer2HeaderType = 0x30;
+                    case PacketL2.Protocol2_SEARCH_Request: // RFiSearchRequest.
+                        packet.Layer2HeaderType = PacketL2.CTR_L2_LongUNI;
                         packet.DestinationPhysicalAddress = settings.DestinationPhysicalAddress;
                         packet.SourcePhysicalAddress = settings.SourcePhysicalAddress;
                         packet.Layer2Protocol = settings.Layer2Protocol;
-                        packet.Layer3HeaderType = 0x00;
+                        packet.Layer3HeaderType = PacketL2.CTR_L3_None;
                         break;
-                    case 6: // RFiSettings.
-                        packet.Layer2HeaderType = 0x30;
+                    case PacketL2.Protocol2_RFi_Settings: // RFiSettings.
+                        packet.Layer2HeaderType = PacketL2.CTR_L2_LongUNI;
                         // Settings frames always go out with physical addresses 0, and their
                         // payload is replaced by the encoded settings.
                         packet.DestinationPhysicalAddress = 0x0000;
                         packet.SourcePhysicalAddress = 0x0000;
                         packet.Layer2Protocol = settings.Layer2Protocol;
-                        packet.Layer3HeaderType = 0x00;
+                        packet.Layer3HeaderType = PacketL2.CTR_L3_None;
                         data = settings.GetRFiSettings();
                         offset = 0;
                         count = data.Length;
                         break;
-                    case 5: // RFiData.
-                        packet.Layer2HeaderType = 0x30;
+                    case PacketL2.Protocol2_SSP: // RFiData.
+                        packet.Layer2HeaderType = PacketL2.CTR_L2_LongUNI;
                         packet.DestinationPhysicalAddress = settings.DestinationPhysicalAddress;
                         packet.SourcePhysicalAddress = settings.SourcePhysicalAddress;
                         packet.Layer2Protocol = settings.Layer2Protocol;
-                        packet.Layer3HeaderType = 0x05;
+                        packet.Layer3HeaderType = PacketL2.CTR_L3_LongSSP;
                         packet.DestinationLogicalAddress = settings.DestinationLogicalAddress;
                         packet.SourceLogicalAddress = settings.SourceLogicalAddress;
                         break;
@@ -824,12 +824,12 @@ namespace Evrivik.Protocols
                 // mohli prijat packet s flagmi ine ako ktore sme nastavili.
                 if (this.RFiType != Layer2RFiType.None)
                 {
-                    packet.Layer2HeaderType = 0x30;
+                    packet.Layer2HeaderType = PacketL2.CTR_L2_LongUNI;
                     packet.DestinationPhysicalAddress = this.DestinationPhysicalAddress;
                     packet.SourcePhysicalAddress = this.SourcePhysicalAddress;
-                    packet.Layer2Protocol = 0x05; // RFiData.
+                    packet.Layer2Protocol = PacketL2.Protocol2_SSP; // RFiData.
 
-                    packet.Layer3HeaderType = 0x05; // IP + SourceLogicalAddress + DestinationLogicalAddress
+                    packet.Layer3HeaderType = PacketL2.CTR_L3_LongSSP; // IP + SourceLogicalAddress + DestinationLogicalAddress
                     packet.DestinationLogicalAddress = this.DestinationLogicalAddress;
                     packet.SourceLogicalAddress = this.SourceLogicalAddress;
                 }
