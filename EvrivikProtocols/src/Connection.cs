@@ -441,7 +441,7 @@ namespace Evrivik.Protocols
         {
             // A missing ack for a layer 2 packet with protocol 6 is reported as an RFi settings
             // error.
-            if (packet != null && packet.IsLayer2Header && packet.Layer2Protocol == 6) 
+            if (packet != null && packet.IsLayer2Header && packet.Layer2Protocol == PacketL2.Protocol2_RFi_Settings) 
             {
                 OnError(new ConnectionRFiSettingsException(null));
             }
@@ -571,12 +571,12 @@ namespace Evrivik.Protocols
                     // subscribers always see a non-zero code on failure.
                     if (action.State == ActionState.CompletedError && action.ErrorCode == 0)
                     {
-                        action.ErrorCode = 4;
+                        action.ErrorCode = Action.Error_Unknown;
                         action.ErrorMessage = Strings.ErrorUnknown;
                     }
                     else if (action.State != ActionState.CompletedError && action.State != ActionState.CompletedOK)
                     {
-                        action.ErrorCode = 5;
+                        action.ErrorCode = Action.Error_Internal;
                         action.ErrorMessage = string.Format(Strings.ErrorUnknownActionState, action.State);
                     }
                     OnActionCompleted(action);
@@ -602,7 +602,7 @@ namespace Evrivik.Protocols
         {
             // A ConnectionException with ErrorCode 1 forces Disconnected before the error is
             // reported, so handlers see the final state.
-            if (exception is ConnectionException && ((ConnectionException)exception).ErrorCode == 1)
+            if (exception is ConnectionException && ((ConnectionException)exception).ErrorCode == ConnectionException.ErrorConnectionLost)
             {
                 InnerState = ConnectionState.Disconnected;
             }
@@ -1218,7 +1218,7 @@ namespace Evrivik.Protocols
                             }
                             else
                             {
-                                action.ErrorCode = 3;
+                                action.ErrorCode = Action.Error_Timeout;
                                 action.ErrorMessage = Strings.ErrorTimeout;
                                 action.MoveToNextSubAction(ActionState.CompletedError);
                                 // After a timeout, pending layer 4 packets are dropped so stale
@@ -1238,7 +1238,7 @@ namespace Evrivik.Protocols
                     }
                     else if (action.Ticks + action.Timeout < Environment.TickCount)
                     {
-                        action.ErrorCode = 3;
+                        action.ErrorCode = Action.Error_Timeout;
                         action.ErrorMessage = Strings.ErrorTimeout;
                         action.State = ActionState.CompletedError;
                         layer4.RemovePackets();
