@@ -715,7 +715,7 @@ namespace Evrivik.Protocols
                     else if (parserTelitRSSIExpected)
                     {
                         // RSSI is a signed byte: 0xC4 becomes -60.
-                        this.parserTelitPacket.RSSI = (int)(sbyte)c;
+                        this.parserTelitPacket.RSSI = (sbyte)c;
 
                         // A frame that did not parse, or was intercepted, has no packet here.
                         if (parserTelitPacket.Packet != null)

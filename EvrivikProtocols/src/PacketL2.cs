@@ -539,7 +539,7 @@ namespace Evrivik.Protocols
 
             // find a TAG_Synchro
             // preamble not parsed - msg not usefull anymore
-            if (reader.ReadByte() != (int)Sync) return null;
+            if (reader.ReadByte() != Sync) return null;
 
             byte control;
             ushort length;
@@ -573,8 +573,8 @@ namespace Evrivik.Protocols
                         }
                     case CTR_L2_LongUNI:
                         {
-                            dest_physaddr = (uint)(reader.ReadUInt16());
-                            src_physaddr = (uint)(reader.ReadUInt16());
+                            dest_physaddr = reader.ReadUInt16();
+                            src_physaddr = reader.ReadUInt16();
                             l2protocol = reader.ReadByte();
                             l2header_length = 5;
                             break;
@@ -598,8 +598,8 @@ namespace Evrivik.Protocols
                         }
                     case CTR_L3_LongSSP:
                         {
-                            dest_lgcaddr = (uint)(reader.ReadUInt16());
-                            src_lgcaddr = (uint)(reader.ReadUInt16());
+                            dest_lgcaddr = reader.ReadUInt16();
+                            src_lgcaddr = reader.ReadUInt16();
                             l3header_length = 4;
                             break;
                         }

@@ -364,11 +364,11 @@ namespace Evrivik.Protocols {
         public int MaxDataSegmentLength { get { return (type == XModemType.XModem_1K) ? 1024 : 128; } }
 
         public void AppendPacket(IPacket packet, PacketSettings settings) { 
-            if (packet != null) ((ILayer)this).AppendBytes(packet.ToBytes(), settings);
+            if (packet != null) AppendBytes(packet.ToBytes(), settings);
         }
 
         public void AppendBytes(byte[] data, PacketSettings settings) {
-            if (data != null) ((ILayer)this).AppendBytes(data, 0, data.Length, settings);
+            if (data != null) AppendBytes(data, 0, data.Length, settings);
         }
 
         /// <summary>
@@ -385,11 +385,11 @@ namespace Evrivik.Protocols {
         }
 
         public void SendPacket(IPacket packet, PacketSettings settings) {
-            if (packet != null) ((ILayer)this).SendBytes(packet.ToBytes(), settings);
+            if (packet != null) SendBytes(packet.ToBytes(), settings);
         }
 
         public void SendBytes(byte[] data, PacketSettings settings) {
-            if (data != null) ((ILayer)this).SendBytes(data, 0, data.Length, settings);
+            if (data != null) SendBytes(data, 0, data.Length, settings);
         }
 
         /// <summary>
