@@ -614,8 +614,7 @@ namespace Evrivik.Protocols
                 ushort received_crc16;
                 received_crc16 = reader.ReadUInt16();
 
-                const int tailer = 0x01 /*Sync1B*/;
-                long offset_msg = reader.BaseStream.Position - CRCSize - length - length_size - tailer;
+                long offset_msg = reader.BaseStream.Position - CRCSize - length - length_size - SyncSize;
                 ushort computed_crc16 = CRC16.Get(reader.BaseStream, offset_msg, reader.BaseStream.Position - offset_msg - CRCSize);
 
                 return new PacketL2
