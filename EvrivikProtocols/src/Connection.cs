@@ -1566,11 +1566,10 @@ namespace Evrivik.Protocols
                         }
                         if (receivedPacket != null && receivedPacket.First != null)
                         {
-                            uint COT = receivedPacket.First.COT;
                             // COT 3 packets are passed out as spontaneous data. COT 54 packets are
                             // GetData requests from the peer, and this side answers them. Every
                             // other COT is offered to the current action.
-                            switch (COT)
+                            switch (receivedPacket.First.COT)
                             {
                                 case 3:
                                     OnSpontaneousPacket(receivedPacket.First);
