@@ -106,10 +106,10 @@ namespace Evrivik.Protocols
 					{
 						// Readable with 0 bytes available means the peer closed the connection,
 						// which ends the loop. The poll waits 100 microseconds.
-						bool part1 = socket.Poll(100, SelectMode.SelectRead);
-						bool part2 = (socket.Available == 0);
-						if (part1)
-							if (part2)
+						bool readable = socket.Poll(100, SelectMode.SelectRead);
+						bool nothingAvailable = (socket.Available == 0);
+						if (readable)
+							if (nothingAvailable)
 								stopThread = true;
 					}
 					
