@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EvrivikProtocols.Tests
 {
-	/// <summary>Job 4: login (control 16 answered 17 or 18), CredentialsNeeded, AccessRight, Logout, DoNotUseAuthorization.</summary>
+	/// <summary>Login (control 16 answered 17 or 18), CredentialsNeeded, AccessRight, Logout, DoNotUseAuthorization.</summary>
 	public class AuthenticationTests
 	{
 		[Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace EvrivikProtocols.Tests
 {
-	/// <summary>Jobs 1 and 8: connect, state changes, disconnect, reconnect; the diagnostics events; spontaneous data; a lost link.</summary>
+	/// <summary>Connect, state changes, disconnect, reconnect; the diagnostics events; spontaneous data; a lost link.</summary>
 	public class ConnectionTests
 	{
 		[Fact]

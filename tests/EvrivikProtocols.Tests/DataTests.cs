@@ -8,7 +8,7 @@ using Action = Evrivik.Protocols.Action;
 
 namespace EvrivikProtocols.Tests
 {
-	/// <summary>Jobs 5 and 6: reads of the device's data and logs, and the settings and commands that change it.</summary>
+	/// <summary>Reads of the device's data and logs, and the settings and commands that change it.</summary>
 	public class DataTests
 	{
 		[Fact]

@@ -11,7 +11,7 @@ using Action = Evrivik.Protocols.Action;
 
 namespace EvrivikProtocols.Tests
 {
-	/// <summary>Job 7: long binary transfers and file commands against the device stand-in's files.</summary>
+	/// <summary>Long binary transfers and file commands against the device stand-in's files.</summary>
 	public class FileTests
 	{
 		private static byte[] Content(int length, int seed)

@@ -11,7 +11,7 @@ using Action = Evrivik.Protocols.Action;
 namespace EvrivikProtocols.Tests
 {
     /// <summary>
-    /// The packet rules the protocol jobs rest on: layer 7 format and framing, layer 2 CRC,
+    /// The packet rules the protocol tests rest on: layer 7 format and framing, layer 2 CRC,
     /// layer 4 credentials, the reply factories and the actions fed by them.
     /// </summary>
     public class PacketTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace EvrivikProtocols.Tests
 {
 	/// <summary>
-	/// Job 11: the rules of the RFi and Telit radio links that run without a port (layer 2 RFi
+	/// The rules of the RFi and Telit radio links that run without a port (layer 2 RFi
 	/// frames: search, ping, radio settings, search responses, addressing).
 	/// </summary>
 	public class RadioTests

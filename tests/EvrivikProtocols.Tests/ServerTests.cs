@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EvrivikProtocols.Tests
 {
-	/// <summary>Job 2: a TcpServer Connection accepting devices that dial in and answering their GetData.</summary>
+	/// <summary>A TcpServer Connection accepting devices that dial in and answering their GetData.</summary>
 	public sealed class ServerTests : IDisposable
 	{
 		private readonly Connection server = new Connection();

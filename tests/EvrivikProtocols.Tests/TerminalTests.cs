@@ -67,7 +67,7 @@ namespace EvrivikProtocols.Tests
 		event PhysicalDeviceDataReceivedEventHandler IPhysicalDevice.DataReceived { add { } remove { } }
 	}
 
-	/// <summary>Job 10: terminal mode, and the bytes that are no frame reaching InvalidBytes.</summary>
+	/// <summary>Terminal mode, and the bytes that are no frame reaching InvalidBytes.</summary>
 	public class TerminalTests
 	{
 		[Fact]

@@ -12,7 +12,7 @@ using Xunit;
 namespace EvrivikProtocols.Tests
 {
 	/// <summary>
-	/// Job 3: UDP. UdpSocketDevice receives on its remote port number on every address, so the
+	/// UDP. UdpSocketDevice receives on its remote port number on every address, so the
 	/// device cannot bind that port beside it: the stand-in runs as a process in a network
 	/// namespace made here, reached through a veth pair with its own addresses.
 	/// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace EvrivikProtocols.Tests
 {
 	/// <summary>
-	/// Job 9: a file sent by XModem to a bootloader. The bootloader is Debian's lrzsz `rx` behind
+	/// A file sent by XModem to a bootloader. The bootloader is Debian's lrzsz `rx` behind
 	/// socat on a loopback TCP port (apt install lrzsz socat); Connection reaches it over TCP.
 	/// </summary>
 	public class XModemTests
