@@ -569,7 +569,7 @@ namespace Evrivik.Protocols
                     Actions.RemoveFirst();
                     // A failed action with no error code gets code 4 and a generic message, so
                     // subscribers always see a non-zero code on failure.
-                    if (action.State == ActionState.CompletedError && action.ErrorCode == 0)
+                    if (action.State == ActionState.CompletedError && action.ErrorCode == Action.Error_None)
                     {
                         action.ErrorCode = Action.Error_Unknown;
                         action.ErrorMessage = Strings.ErrorUnknown;
