@@ -67,13 +67,13 @@ namespace Evrivik.Protocols
         int telitLongPreambleTimeout = 2000;
         public int TelitLongPreambleTimeout { get { return telitLongPreambleTimeout; } set { telitLongPreambleTimeout = value; } }
 
-        volatile uint preambleLength = 2;
+        volatile uint preambleLength = PacketL2.DefaultPreambleLength;
         public uint PreambleLength { get { return preambleLength; } set { preambleLength = value; } }
 
-        volatile byte preambleByte = 0x0F;
+        volatile byte preambleByte = PacketL2.DefaultPreambleByte;
         public byte PreambleByte { get { return preambleByte; } set { preambleByte = value; } }
 
-        volatile uint maxLengthSize = 1;
+        volatile uint maxLengthSize = PacketL2.DefaultMaxLengthSize;
         public uint MaxLengthSize { get { return maxLengthSize; } set { maxLengthSize = value; } }
 
         Layer2RFiType rfiType;
