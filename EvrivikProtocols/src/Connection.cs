@@ -1926,7 +1926,7 @@ namespace Evrivik.Protocols
                     System.Array.Copy(data, offset, dataToSend, 0, count);
                     // XModem output is picked out by the name of the sending thread. Bytes sent
                     // from any other thread go to the normal queue, even during a transfer.
-                    if (xmodem != null && "DaltaNo_XModem_SendFile_Thread".Equals(Thread.CurrentThread.Name))
+                    if (xmodem != null && XModem.XModemThreadName.Equals(Thread.CurrentThread.Name))
                     {
                         lock (xmodemLock)
                         {
